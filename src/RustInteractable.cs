@@ -1,0 +1,10 @@
+/*
+ * Declares the body parts and the kinds of rust-related items.
+ */
+using HarmonyLib;
+using UnityEngine;
+
+namespace RustyBots;
+
+public enum Part { LeftArm, RightArm, LeftLeg, RightLeg, Head }
+internal enum RustyItemKind { StainlessCleaner, RustSandpaper, RepairPod }
