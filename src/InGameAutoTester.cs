@@ -543,7 +543,7 @@ namespace RustyBots
             // The revival head is found by scanning the scene for one flagged for revival and
             // owned by the local steamID.
             var owned = UnityEngine.Object.FindObjectsByType<DetachedBodyPartBehaviour>(FindObjectsSortMode.None).FirstOrDefault(head => head.IsRevivalHead && head.OwnerSteamId == local.steamID);
-            bool fatalRevived = owned != null && owned.TryReviveOwner(isLocalRpc: false);
+            bool fatalRevived = owned != null && owned.TryReviveOwner(byTruck: false);
             yield return new WaitForSeconds(0.25f);
             // The four limbs severed in stages 5 and 6 must still be missing after the revival,
             // with only the head restored.

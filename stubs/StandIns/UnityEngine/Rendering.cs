@@ -1,0 +1,486 @@
+// Stand-in for the Unity engine (UnityEngine): renderers, meshes, materials, textures, lights, cameras, colliders, physics.
+// No graphics device and no physics scene: state is kept and computed, nothing is drawn or simulated.
+using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+}
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+
+    public class Renderer : Component
+    {
+        public bool enabled = true;
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        [SerializeField] private Material[] _materials = Array.Empty<Material>();
+
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set { var m = _materials.Length > 0 ? (Material[])_materials.Clone() : new Material[1]; m[0] = value; _materials = m; }
+        }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
+        // Reading material(s) gives this renderer its own copies, as the engine does.
+        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+        public Material[] materials
+        {
+            get
+            {
+                var m = (Material[])_materials.Clone();
+                for (int i = 0; i < m.Length; i++)
+                    if (m[i] && !m[i].name.EndsWith(" (Instance)")) m[i] = new Material(m[i]) { name = m[i].name + " (Instance)" };
+                return sharedMaterials = m;
+            }
+            set => sharedMaterials = value;
+        }
+        public Bounds bounds
+        {
+            get { var f = GetComponent<MeshFilter>(); return World(transform, f && f.sharedMesh ? f.sharedMesh.bounds : default); }
+        }
+
+        // World-space box around a local box under transform t.
+        internal static Bounds World(Transform t, Bounds local)
+        {
+            var b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(t.TransformPoint(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+            return b;
+        }
+    }
+
+    public sealed class MeshRenderer : Renderer { }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public sealed class Mesh : Object
+    {
+        private Vector3[] _vertices = Array.Empty<Vector3>(), _normals = Array.Empty<Vector3>();
+        private readonly Dictionary<int, Vector2[]> _uvs = new Dictionary<int, Vector2[]>();
+        private readonly List<int[]> _triangles = new List<int[]> { Array.Empty<int>() };
+        public IndexFormat indexFormat = IndexFormat.UInt16;
+        public Bounds bounds;
+
+        public int vertexCount => _vertices.Length;
+        public int subMeshCount
+        {
+            get => _triangles.Count;
+            set
+            {
+                while (_triangles.Count < value) _triangles.Add(Array.Empty<int>());
+                if (value >= 0 && value < _triangles.Count) _triangles.RemoveRange(value, _triangles.Count - value);
+            }
+        }
+        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
+        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
+        public Vector2[] uv { get => GetUVs(0); set => _uvs[0] = (Vector2[])value.Clone(); }
+        public int[] triangles { get => _triangles.SelectMany(t => t).ToArray(); set { subMeshCount = 1; SetTriangles(value, 0); } }
+
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
+        public Vector2[] GetUVs(int channel) => _uvs.TryGetValue(channel, out var u) ? (Vector2[])u.Clone() : Array.Empty<Vector2>();
+        public void SetTriangles(int[] tris, int submesh)
+        {
+            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
+            _triangles[submesh] = (int[])tris.Clone();
+        }
+        public int[] GetTriangles(int submesh) => (int[])_triangles[submesh].Clone();
+
+        public void RecalculateBounds()
+        {
+            var b = new Bounds(_vertices.Length > 0 ? _vertices[0] : Vector3.zero, Vector3.zero);
+            foreach (var v in _vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[_vertices.Length];
+            foreach (var t in _triangles)
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    var f = Vector3.Cross(_vertices[t[i + 1]] - _vertices[t[i]], _vertices[t[i + 2]] - _vertices[t[i]]);
+                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
+                }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            _normals = n;
+        }
+    }
+
+    public sealed class Shader : Object
+    {
+        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+        private static Dictionary<string, Shader> _known;
+        internal readonly Dictionary<int, object> defaults = new Dictionary<int, object>();
+
+        private Shader(string name, params (string, object)[] props)
+        {
+            this.name = name;
+            foreach (var (p, v) in props) defaults[PropertyToID(p)] = v;
+        }
+
+        public static int PropertyToID(string name)
+        {
+            lock (Ids)
+            {
+                if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1;
+                return id;
+            }
+        }
+
+        public static Shader Find(string name)
+        {
+            _known ??= new Dictionary<string, Shader>
+            {
+                ["Standard"] = new Shader("Standard", ("_Color", Color.white), ("_MainTex", null), ("_Metallic", 0f),
+                    ("_Glossiness", 0.5f), ("_EmissionColor", Color.black)),
+                ["Diffuse"] = new Shader("Diffuse", ("_Color", Color.white), ("_MainTex", null)),
+            };
+            return name != null && _known.TryGetValue(name, out var s) ? s : null;
+        }
+    }
+
+    public class Material : Object
+    {
+        private static readonly int ColorId = Shader.PropertyToID("_Color"), MainTexId = Shader.PropertyToID("_MainTex");
+        private readonly Dictionary<int, object> _props = new Dictionary<int, object>();
+        private readonly HashSet<string> _keywords = new HashSet<string>();
+        public Shader shader;
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            if (shader) foreach (var kv in shader.defaults) _props[kv.Key] = kv.Value;
+        }
+        public Material(Material source) { shader = source.shader; name = source.name; CopyPropertiesFromMaterial(source); }
+
+        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
+        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
+
+        public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
+        public bool HasProperty(int id) => shader && shader.defaults.ContainsKey(id);
+        public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
+        public void SetFloat(int id, float v) => _props[id] = v;
+        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
+        public float GetFloat(int id) => _props.TryGetValue(id, out var v) && v is float f ? f : 0f;
+        public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
+        public void SetColor(int id, Color c) => _props[id] = c;
+        public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
+        public Color GetColor(int id) => _props.TryGetValue(id, out var v) && v is Color c ? c : default;
+        public void SetTexture(string n, Texture t) => SetTexture(Shader.PropertyToID(n), t);
+        public void SetTexture(int id, Texture t) => _props[id] = t;
+        public Texture GetTexture(string n) => GetTexture(Shader.PropertyToID(n));
+        public Texture GetTexture(int id) => _props.TryGetValue(id, out var v) ? v as Texture : null;
+
+        public void EnableKeyword(string k) => _keywords.Add(k);
+        public void DisableKeyword(string k) => _keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
+
+        public void CopyPropertiesFromMaterial(Material m)
+        {
+            _props.Clear(); foreach (var kv in m._props) _props[kv.Key] = kv.Value;
+            _keywords.Clear(); _keywords.UnionWith(m._keywords);
+        }
+    }
+
+    public class Texture : Object
+    {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+        public FilterMode filterMode = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        internal Color[] pixels;
+        public TextureFormat format;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.format = format; Reinitialize(width, height); }
+        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { } // pixels live in memory only; there is no device to upload to
+        private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Clamp(v, 0, n - 1);
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        public int depth;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+    }
+
+    // PNG: 8-bit, non-interlaced grey/grey-alpha/RGB/RGBA; rows stored top first, texture rows bottom first.
+    public static class ImageConversion
+    {
+        private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
+
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            int w = tex.width, h = tex.height, stride = w * 4 + 1;
+            var rows = new byte[h * stride];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    Color c = tex.pixels[(h - 1 - y) * w + x];
+                    int o = y * stride + 1 + x * 4;
+                    rows[o] = Byte(c.r); rows[o + 1] = Byte(c.g); rows[o + 2] = Byte(c.b); rows[o + 3] = Byte(c.a);
+                }
+            var idat = new MemoryStream();
+            using (var z = new ZLibStream(idat, CompressionLevel.Optimal, true)) z.Write(rows);
+            var ihdr = new byte[13];
+            BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
+            BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
+            ihdr[8] = 8; ihdr[9] = 6;
+            var png = new MemoryStream();
+            png.Write(Signature);
+            Chunk(png, "IHDR", ihdr); Chunk(png, "IDAT", idat.ToArray()); Chunk(png, "IEND", Array.Empty<byte>());
+            return png.ToArray();
+        }
+
+        public static bool LoadImage(this Texture2D tex, byte[] data)
+        {
+            if (data == null || data.Length < 8 || !data.AsSpan(0, 8).SequenceEqual(Signature)) return false;
+            try
+            {
+                int w = 0, h = 0, ch = 0;
+                var idat = new MemoryStream();
+                for (int p = 8; p + 8 <= data.Length;)
+                {
+                    int len = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(p));
+                    string type = Encoding.ASCII.GetString(data, p + 4, 4);
+                    p += 8;
+                    if (type == "IHDR")
+                    {
+                        w = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(p)); h = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(p + 4));
+                        ch = data[p + 8] != 8 || data[p + 12] != 0 ? 0 : data[p + 9] switch { 0 => 1, 4 => 2, 2 => 3, 6 => 4, _ => 0 };
+                        if (ch == 0) return false;
+                    }
+                    else if (type == "IDAT") idat.Write(data, p, len);
+                    else if (type == "IEND") break;
+                    p += len + 4;
+                }
+                if (w <= 0 || h <= 0) return false;
+                idat.Position = 0;
+                var raw = new MemoryStream();
+                using (var z = new ZLibStream(idat, CompressionMode.Decompress)) z.CopyTo(raw);
+                byte[] r = raw.ToArray();
+                int stride = w * ch;
+                if (r.Length < h * (stride + 1)) return false;
+                byte[] prev = new byte[stride], cur = new byte[stride];
+                tex.Reinitialize(w, h);
+                for (int y = 0; y < h; y++)
+                {
+                    int f = r[y * (stride + 1)];
+                    Array.Copy(r, y * (stride + 1) + 1, cur, 0, stride);
+                    for (int i = 0; i < stride; i++)
+                    {
+                        int a = i >= ch ? cur[i - ch] : 0, b = prev[i], c = i >= ch ? prev[i - ch] : 0;
+                        cur[i] = (byte)(cur[i] + f switch { 1 => a, 2 => b, 3 => (a + b) / 2, 4 => Paeth(a, b, c), _ => 0 });
+                    }
+                    for (int x = 0; x < w; x++)
+                    {
+                        int o = x * ch;
+                        float g = cur[o] / 255f;
+                        tex.pixels[(h - 1 - y) * w + x] = ch switch
+                        {
+                            1 => new Color(g, g, g),
+                            2 => new Color(g, g, g, cur[o + 1] / 255f),
+                            3 => new Color(g, cur[o + 1] / 255f, cur[o + 2] / 255f),
+                            _ => new Color(g, cur[o + 1] / 255f, cur[o + 2] / 255f, cur[o + 3] / 255f),
+                        };
+                    }
+                    (prev, cur) = (cur, prev);
+                }
+                return true;
+            }
+            catch (Exception e) when (e is InvalidDataException || e is ArgumentException || e is IndexOutOfRangeException) { return false; }
+        }
+
+        private static byte Byte(float v) => (byte)Math.Clamp((int)MathF.Round(v * 255f), 0, 255);
+
+        private static int Paeth(int a, int b, int c)
+        {
+            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
+            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+        }
+
+        private static void Chunk(Stream s, string type, byte[] data)
+        {
+            var head = new byte[8];
+            BinaryPrimitives.WriteInt32BigEndian(head, data.Length);
+            Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in head.Skip(4).Concat(data))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            var tail = new byte[4];
+            BinaryPrimitives.WriteUInt32BigEndian(tail, ~crc);
+            s.Write(head); s.Write(data); s.Write(tail);
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture;
+        public Rect rect;
+        public Vector2 pivot;
+        public float pixelsPerUnit;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float intensity = 1f, range = 10f, spotAngle = 30f;
+        public LightShadows shadows = LightShadows.None;
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
+        public Rect rect = new Rect(0, 0, 1, 1);
+        public RenderTexture targetTexture;
+        public int cullingMask = -1;
+
+        public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
+            depth = other.depth; rect = other.rect; targetTexture = other.targetTexture; cullingMask = other.cullingMask;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
+    }
+
+    public sealed class Canvas : Behaviour
+    {
+        public int sortingOrder;
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas root = this;
+                for (var t = transform.parent; t != null; t = t.parent) { var c = t.GetComponent<Canvas>(); if (c) root = c; }
+                return root;
+            }
+        }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled = true, isTrigger;
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+    }
+
+    public sealed class BoxCollider : Collider
+    {
+        public Vector3 center, size = Vector3.one;
+        public override Bounds bounds => Renderer.World(transform, new Bounds(center, size));
+    }
+
+    public sealed class SphereCollider : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f;
+        public override Bounds bounds
+        {
+            get { var s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); return new Bounds(transform.TransformPoint(center), Vector3.one * 2 * r); }
+        }
+    }
+
+    public sealed class MeshCollider : Collider
+    {
+        public Mesh sharedMesh;
+        public bool convex;
+        public override Bounds bounds => sharedMesh ? Renderer.World(transform, sharedMesh.bounds) : base.bounds;
+    }
+
+    // Moves freely; the ground is the plane y = 0.
+    public sealed class CharacterController : Collider
+    {
+        public float height = 2f, radius = 0.5f, stepOffset = 0.3f, slopeLimit = 45f;
+        public Vector3 center;
+        public bool detectCollisions = true;
+        [SerializeField] private bool _grounded;
+        public bool isGrounded => _grounded;
+        public override Bounds bounds => Renderer.World(transform, new Bounds(center, new Vector3(radius * 2, Mathf.Max(height, radius * 2), radius * 2)));
+
+        public CollisionFlags Move(Vector3 motion)
+        {
+            Vector3 p = transform.position + motion;
+            _grounded = p.y <= 0f;
+            if (_grounded) p.y = 0f;
+            transform.position = p;
+            return _grounded ? CollisionFlags.Below : CollisionFlags.None;
+        }
+    }
+
+    // Keeps velocities; forces change them. Torque uses mass in place of an inertia tensor.
+    public sealed class Rigidbody : Component
+    {
+        public bool isKinematic, useGravity = true;
+        public float mass = 1f;
+        public Vector3 linearVelocity, angularVelocity;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += Change(force, mode); }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
+        private Vector3 Change(Vector3 f, ForceMode mode) => mode switch
+        {
+            ForceMode.Impulse => f / mass,
+            ForceMode.VelocityChange => f,
+            ForceMode.Acceleration => f * Time.fixedDeltaTime,
+            _ => f * Time.fixedDeltaTime / mass,
+        };
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point, normal;
+        public float distance;
+        public Collider collider;
+        public Transform transform => collider ? collider.transform : null;
+    }
+
+    // The stand-in world has no physics scene, so there are no colliders to hit: every cast misses.
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
+        { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
+        { hitInfo = default; return false; }
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) =>
+            Array.Empty<RaycastHit>();
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) => false;
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using StandIns;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RustyBots.Tests
+{
+    /// <summary>One stand-in game per test process, booted in a fresh game folder and fed input lines.</summary>
+    internal static class GameSession
+    {
+        private static readonly StringWriter Output = new StringWriter();
+        private static bool _booted;
+        public static string GameDir { get; private set; }
+        public static string ConfigFile => Path.Combine(GameDir, "BepInEx", "config", Plugin.PluginGuid + ".cfg");
+
+        /// <summary>Boots the game once (the plug-in's DLL copied to BepInEx/plugins, as the build does for the program).</summary>
+        public static string Boot(Action<string> beforeStart = null)
+        {
+            if (_booted) return "";
+            _booted = true;
+            GameDir = Path.Combine(Path.GetTempPath(), "rustybots-tests-" + Guid.NewGuid().ToString("N"));
+            string plugins = Path.Combine(GameDir, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "RustyBots.dll"));
+            beforeStart?.Invoke(GameDir);
+            Console.SetOut(Output);
+            StandIns.Boot.Start(GameDir);
+            return Take();
+        }
+
+        /// <summary>Runs the input lines and returns what the game printed meanwhile.</summary>
+        public static string Run(params string[] lines)
+        {
+            Boot();
+            Take();
+            foreach (string line in lines) InputLines.Run(line);
+            return Take();
+        }
+
+        private static string Take()
+        {
+            string text = Output.ToString();
+            Output.GetStringBuilder().Clear();
+            return text;
+        }
+    }
+}
