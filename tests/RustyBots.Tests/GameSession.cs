@@ -13,6 +13,7 @@ namespace RustyBots.Tests
         private static readonly StringWriter Output = new StringWriter();
         private static bool _booted;
         public static string GameDir { get; private set; }
+        public static string BootOutput { get; private set; }
         public static string ConfigFile => Path.Combine(GameDir, "BepInEx", "config", Plugin.PluginGuid + ".cfg");
 
         /// <summary>Boots the game once (the plug-in's DLL copied to BepInEx/plugins, as the build does for the program).</summary>
@@ -27,7 +28,7 @@ namespace RustyBots.Tests
             beforeStart?.Invoke(GameDir);
             Console.SetOut(Output);
             StandIns.Boot.Start(GameDir);
-            return Take();
+            return BootOutput = Take();
         }
 
         /// <summary>Runs the input lines and returns what the game printed meanwhile.</summary>

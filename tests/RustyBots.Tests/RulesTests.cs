@@ -112,6 +112,7 @@ public class RulesTests
         a.Restore(snap);
         snap.Rust[0] = 50f;
         var copy = a.Snapshot();
+        a.Corrode(RightArm, 20f);
         a.Sever(LeftArm);
         var b = new RustState();
         b.Restore(copy);

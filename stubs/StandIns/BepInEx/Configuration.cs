@@ -42,7 +42,7 @@ namespace BepInEx.Configuration
         {
             var def = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(def, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(def, defaultValue, configDescription ?? new ConfigDescription(""));
             if (_saved.TryGetValue(def, out string text))
             {
                 try { entry.BoxedValue = Parse(text, typeof(T)); }
@@ -96,8 +96,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -107,7 +105,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue must be at least minValue");
             MinValue = minValue;
@@ -127,16 +125,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file;
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
@@ -150,8 +146,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description) => Value = defaultValue;
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(definition, typeof(T), defaultValue, description) => Value = defaultValue;
 
         public T Value { get => _value; set => _value = (T)Clamp(value); }
         public override object BoxedValue { get => _value; set => Value = (T)value; }

@@ -15,6 +15,12 @@ namespace StandIns
             Application.persistentDataPath = Path.Combine(GameDir, "userdata");
             Directory.CreateDirectory(Application.persistentDataPath);
             GameLines.RegisterInputLines();
+            PhotonRoom.RegisterInputLines();
+            NetLines.RegisterInputLines();
+            MenuLines.RegisterInputLines();
+            DamageLines.RegisterInputLines();
+            ItemLines.RegisterInputLines();
+            SaveLines.RegisterInputLines();
             GameWorld.Boot();
             BepInEx.Bootstrap.Chainloader.Start(BepInEx.Paths.PluginPath);
             Engine.RunFrames(2);

@@ -46,7 +46,7 @@ namespace StandIns
             };
             RunManager.instance.ChangeLevel(type == RunManager.ChangeLevelType.Shop, false, type);
             for (int i = 0; i < 600 && !Ready(type); i++) Engine.Step();
-            Engine.RunFrames(2);
+            Engine.RunFrames(2); // 2/60 s > 1/50 s: at least one physics step, so the player's speed is current
             Say($"[game] level {rest.Trim().ToLowerInvariant()} ready ({Engine.SceneName})");
         }
 
@@ -61,7 +61,7 @@ namespace StandIns
             foreach (SemiUI panel in HUDCanvas.instance.GetComponentsInChildren<SemiUI>())
             {
                 if (panel.hidden) continue;
-                string text = string.Join(" | ", panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => Regex.Replace(t.text ?? "", "<[^>]*>", "").Trim().Replace("\r", "").Replace("\n", " / ")).Where(t => t.Length > 0));
+                string text = string.Join(" | ", panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => Regex.Replace(Regex.Replace(t.text ?? "", "<pos=[^>]*>", "  "), "<[^>]*>", "").Trim().Replace("\r", "").Replace("\n", " / ")).Where(t => t.Length > 0));
                 Say($"[hud] {panel.name}: {text}");
                 shown++;
             }
@@ -69,7 +69,8 @@ namespace StandIns
         }
 
         private static PlayerAvatar FindPlayer(string name) =>
-            GameDirector.instance.PlayerList.FirstOrDefault(p => p && string.Equals(p.playerName, name, StringComparison.OrdinalIgnoreCase));
+            GameDirector.instance.PlayerList.Concat(Engine.AllGameObjects().Select(g => g.GetComponent<PlayerAvatar>())) // also the lab's Local P2
+                .FirstOrDefault(p => p && string.Equals(p.playerName, name, StringComparison.OrdinalIgnoreCase));
 
         private static Color ColorOf(Renderer r)
         {
@@ -81,6 +82,7 @@ namespace StandIns
         private static void Avatar(string rest)
         {
             PlayerAvatar a = rest.Trim().Length > 0 ? FindPlayer(rest.Trim()) : SemiFunc.PlayerAvatarLocal();
+            if (!a && rest.Trim().Length == 0) a = PlayerRig.Local; // out of a level the local avatar waits, inactive
             if (!a) { Say("[avatar] no such player"); return; }
             Say($"[avatar] {a.playerName}{(a.isLocal ? " (local)" : "")} at {F(a.transform.position)}: health {(a.playerHealth ? a.playerHealth.health : 0)}, deadSet {a.deadSet}, disabled {a.isDisabled}, tumbling {a.isTumbling}");
             PlayerController pc = PlayerController.instance;
@@ -92,7 +94,7 @@ namespace StandIns
                 foreach (MeshRenderer r in mesh.GetComponentsInChildren<MeshRenderer>(true))
                 {
                     if (InStump(r.transform, mesh.transform)) continue;
-                    Say($"[avatar] mesh {r.name} {(r.enabled ? "on" : "off")}{(r.gameObject.activeInHierarchy ? "" : " inactive")} {F(ColorOf(r))}");
+                    Say($"[avatar] mesh {r.name} {(r.enabled ? "on" : "off")}{(r.gameObject.activeInHierarchy ? "" : " inactive")} {F(ColorOf(r))} {(r.sharedMaterial ? r.sharedMaterial.name : "-")}");
                 }
                 foreach (Transform t in mesh.GetComponentsInChildren<Transform>(true).Where(t => t.name.Contains("Stump")))
                     Say($"[avatar] stump {t.name} {(t.gameObject.activeInHierarchy ? "shown" : "hidden")}");
@@ -134,7 +136,8 @@ namespace StandIns
             else
             {
                 string name = rest.Trim();
-                Transform t = FindPlayer(name)?.transform ?? Engine.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && string.Equals(g.name, name, StringComparison.OrdinalIgnoreCase))?.transform;
+                Transform t = FindPlayer(name)?.transform ?? Engine.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && string.Equals(g.name, name, StringComparison.OrdinalIgnoreCase))?.transform
+                    ?? Engine.RootObjects().FirstOrDefault(g => g.activeInHierarchy && g.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)?.transform;
                 if (!t) { Say("[game] nothing called " + name); return; }
                 Vector3 beside = t.position + t.right * 1f;
                 target = new Vector3(beside.x, 0f, beside.z);

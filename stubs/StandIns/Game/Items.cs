@@ -16,11 +16,21 @@ public class PhysGrabObject : MonoBehaviour
 
     private void Update()
     {
+        FollowHolder();
         centerPoint = transform.position;
         if (deactivateTimer >= 0f && (deactivateTimer -= Time.deltaTime) < 0f) gameObject.SetActive(false);
     }
 
     public void OverrideDeactivate(float time) => deactivateTimer = time;
+
+    // Held by the local player: kept at grab distance in front of the player's camera.
+    public void FollowHolder()
+    {
+        PlayerAvatar local = heldByLocalPlayer ? SemiFunc.PlayerAvatarLocal() : null;
+        if (!local || !local.localCamera) return;
+        Transform cam = local.localCamera.GetOverrideTransform();
+        transform.position = cam.position + cam.forward * (local.physGrabber ? local.physGrabber.grabDistance : 1f);
+    }
 
     public void DestroyPhysGrabObject()
     {
@@ -134,6 +144,14 @@ public class ItemToggle : MonoBehaviour
 {
     public bool toggleState, playSound, disabled;
     public int playerTogglePhotonID = -1;
+
+    // E switches on an item the local player holds.
+    private void Update()
+    {
+        PhysGrabObject grab = GetComponent<PhysGrabObject>();
+        PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
+        if (grab && grab.heldByLocalPlayer && local && local.photonView && SemiFunc.InputDown(InputKey.Interact)) ToggleItem(true, local.photonView.ViewID);
+    }
 
     public void ToggleItem(bool toggle, int player = -1)
     {

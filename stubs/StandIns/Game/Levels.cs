@@ -26,7 +26,8 @@ public class RunManager : MonoBehaviour
     // The level changes on the next frame, as a scene load does.
     public void ChangeLevel(bool completedLevel, bool levelFailed, ChangeLevelType changeLevelType)
     {
-        if (completedLevel && levelCurrent == ChangeLevelType.RunLevel && changeLevelType != ChangeLevelType.RunLevel) levelsCompleted++;
+        if (completedLevel && levelCurrent == ChangeLevelType.RunLevel && changeLevelType != ChangeLevelType.RunLevel)
+        { levelsCompleted++; if (StatsManager.instance) StatsManager.instance.SaveGame(StatsManager.instance.saveFileCurrent); }
         levelNext = changeLevelType;
         levelPending = true;
     }
@@ -159,6 +160,8 @@ public class TruckHealer : MonoBehaviour
     public static TruckHealer instance;
     public State currentState = State.Closed;
     private void Awake() => instance = this;
+    // The truck opens to heal once every extraction point is done.
+    private void Update() { if (RoundDirector.instance && RoundDirector.instance.allExtractionPointsCompleted) currentState = State.Open; }
 }
 
 public class ShopManager : MonoBehaviour

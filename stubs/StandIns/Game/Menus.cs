@@ -43,7 +43,11 @@ public class MenuManager : MonoBehaviour
 
     private void Update()
     {
-        if (!Input.GetKeyDown(KeyCode.Escape) || SemiFunc.MenuLevel() || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated) return;
+        if (!Input.GetKeyDown(KeyCode.Escape)) return;
+        // A popup page asks its handler first; true lets the menu close it.
+        var popup = currentMenuPage ? currentMenuPage.GetComponent<MenuLib.MonoBehaviors.REPOPopupPage>() : null;
+        if (popup) { if (popup.onEscapePressed == null || popup.onEscapePressed()) PageClose(currentMenuPage); return; }
+        if (SemiFunc.MenuLevel() || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated) return;
         if (!currentMenuPage) PageOpenGame(MenuPageIndex.Escape);
         else if (currentMenuPage.menuPageIndex == MenuPageIndex.Escape) PageClose(currentMenuPage);
     }

@@ -48,6 +48,8 @@ public class PlayerAvatar : MonoBehaviour
         deadSet = isDisabled = false;
         if (playerHealth) playerHealth.health = revivedByTruck ? playerHealth.maxHealth : Mathf.Max(1, playerHealth.maxHealth / 4);
         if (playerDeathHead) { playerDeathHead.triggered = false; playerDeathHead.gameObject.SetActive(false); }
+        if (playerAvatarCollision && playerAvatarCollision.Collider) playerAvatarCollision.Collider.enabled = true;
+        if (PlayerController.instance && PlayerController.instance.playerAvatarScript == this && PlayerController.instance.col) PlayerController.instance.col.enabled = true;
         Spawn(new Vector3(at.x, Mathf.Max(0f, at.y - 0.25f), at.z), transform.rotation, false);
     }
 }
@@ -177,7 +179,7 @@ public class PlayerController : MonoBehaviour
             {
                 CollisionController.Grounded = true;
                 CollisionController.fallDistance = peakHeight;
-                if (peakHeight > 3f && avatar.tumble) avatar.tumble.ImpactLanding(peakHeight);
+                if (peakHeight > 3f && avatar.tumble) avatar.tumble.ImpactLanding(peakHeight, Mathf.RoundToInt((peakHeight - 2f) * 8f));
             }
             peakHeight = 0f;
             velocity = new Vector3(velocity.x, 0f, velocity.z) * Mathf.Max(0f, 1f - 12f * dt);
@@ -228,13 +230,13 @@ public class PlayerTumble : MonoBehaviour
         if (overrideTimer <= 0f && velocity.sqrMagnitude < 0.01f) TumbleRequest(false);
     }
 
-    // A hard landing: the impact may hurt while impactHurtTimer runs.
-    public void ImpactLanding(float fallDistance)
+    // A hard landing after a fall: the impact may hurt while impactHurtTimer runs.
+    public void ImpactLanding(float fallDistance, int damage)
     {
         if (PlayerController.instance && PlayerController.instance.playerAvatarScript == playerAvatar)
             PlayerController.instance.CollisionController.fallDistance = fallDistance;
         impactHurtTimer = 0.5f;
-        impactHurtDamage = Mathf.RoundToInt(Mathf.Max(0f, fallDistance - 2f) * 8f);
+        impactHurtDamage = damage;
         BreakImpact();
     }
 
@@ -339,11 +341,16 @@ public class PhysGrabber : MonoBehaviour
 public class Enemy : MonoBehaviour { public int enemyIndex; }
 public class EnemyParent : MonoBehaviour { }
 
+// Spins in place; its hurt collider hurts whoever it touches.
 public class EnemySpinny : MonoBehaviour
 {
     public float spinSpeed = 90f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() => transform.rotation = Quaternion.Euler(0f, spinSpeed * Time.deltaTime, 0f) * transform.rotation;
+    public void Update()
+    {
+        transform.rotation = Quaternion.Euler(0f, spinSpeed * Time.deltaTime, 0f) * transform.rotation;
+        if (TryGetComponent(out HurtCollider hurt)) hurt.HurtTouching();
+    }
 }
 
 public class HurtCollider : MonoBehaviour
@@ -356,5 +363,24 @@ public class HurtCollider : MonoBehaviour
     public void PlayerHurt(PlayerAvatar _player)
     {
         if (_player && _player.playerHealth) _player.playerHealth.Hurt(playerDamage, true, enemyHost ? enemyHost.enemyIndex : -1);
+    }
+
+    // Hurts every living player (not the one swinging it) whose body box overlaps this collider; returns how many.
+    public int HurtTouching()
+    {
+        Collider own = GetComponent<Collider>();
+        if (!own || !own.enabled || !GameDirector.instance) return 0;
+        Bounds a = own.bounds;
+        int hit = 0;
+        foreach (PlayerAvatar p in GameDirector.instance.PlayerList.ToArray())
+        {
+            Collider body = p && p != playerCausingHurt && !p.deadSet && p.playerAvatarCollision ? p.playerAvatarCollision.Collider : null;
+            if (!body || !body.enabled) continue;
+            Bounds b = body.bounds;
+            if (a.min.x > b.max.x || b.min.x > a.max.x || a.min.y > b.max.y || b.min.y > a.max.y || a.min.z > b.max.z || b.min.z > a.max.z) continue;
+            PlayerHurt(p);
+            hit++;
+        }
+        return hit;
     }
 }

@@ -57,8 +57,34 @@ namespace StandIns
             return j;
         }
 
+        public static PlayerAvatar Local;
+
+        // The local player's avatar is built once and kept across levels (DontDestroyOnLoad): it leaves the player list
+        // when a scene loads and is spawned again, whole, when a run or shop level is populated.
+        private static void Leave()
+        {
+            if (!Local) return;
+            Local.gameObject.SetActive(false);
+            if (GameDirector.instance) GameDirector.instance.PlayerList.Remove(Local);
+        }
+
+        private static PlayerAvatar Enter(PlayerAvatar a, Vector3 position, Quaternion rotation)
+        {
+            a.deadSet = a.isDisabled = a.isTumbling = false;
+            a.playerHealth.health = a.playerHealth.maxHealth;
+            a.playerDeathHead.triggered = false;
+            a.playerDeathHead.gameObject.SetActive(false);
+            a.flashlightController.hideFlashlight = false;
+            a.playerAvatarVisuals.playerAvatarRightArm.grabberClawParent.gameObject.SetActive(true);
+            a.gameObject.SetActive(true);
+            a.Spawn(position, rotation, false);
+            if (GameDirector.instance) GameDirector.instance.PlayerList.Add(a);
+            return a;
+        }
+
         public static PlayerAvatar Build(string steamId, string playerName, bool isLocal, Vector3 position, Quaternion rotation, int colorIndex, int ownerActor = 0)
         {
+            if (isLocal && Local) return Enter(Local, position, rotation);
             var root = new GameObject("Player Avatar - " + playerName);
             root.SetActive(false);
             int layer = LayerMask.NameToLayer("Player");
@@ -171,6 +197,12 @@ namespace StandIns
                 cc.radius = 0.3f;
                 cc.center = new Vector3(0f, 0.8f, 0f);
                 controller.col = cc;
+            }
+            if (isLocal)
+            {
+                Local = avatar;
+                Object.DontDestroyOnLoad(root);
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, _) => Leave();
             }
             root.SetActive(true);
             if (GameDirector.instance) GameDirector.instance.PlayerList.Add(avatar);

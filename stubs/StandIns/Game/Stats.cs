@@ -92,5 +92,6 @@ public class StatsManager : MonoBehaviour
         runStats = new Dictionary<string, int> { ["currency"] = 0 };
         itemsPurchased.Clear();
         foreach (string n in UpgradeNames) Upgrade(n).Clear();
+        if (RunManager.instance) RunManager.instance.levelsCompleted = 0;
     }
 }

@@ -77,7 +77,12 @@ namespace Photon.Pun
             parameters ??= Array.Empty<object>();
             bool inRoom = PhotonNetwork.InRoom;
             if (inRoom) PhotonRoom.Print(target.ToString(), methodName, parameters);
-            if (inRoom && target != RpcTarget.All && target != RpcTarget.AllBuffered && !(target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient)) return;
+            if (!inRoom || target == RpcTarget.All || target == RpcTarget.AllBuffered || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient) Receive(methodName, parameters);
+        }
+
+        // An RPC arriving here: every component's method of that name and parameter count runs.
+        public void Receive(string methodName, object[] parameters)
+        {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             foreach (MonoBehaviour c in GetComponents<MonoBehaviour>())
             {

@@ -83,12 +83,14 @@ namespace StandIns
 
         public static void RegisterInputLines()
         {
-            InputLines.Register("host", _ => Host());
-            InputLines.Register("guest", rest => Guest(int.Parse(rest.Trim())));
+            InputLines.Register("host", _ => { Host(); Console.Out.WriteLine("[photon] room open: you are actor 1, the master"); });
             InputLines.Register("event", rest =>
             {
                 string[] p = rest.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-                Deliver(int.Parse(p[0]), byte.Parse(p[1]), p.Length > 2 ? FromJson(p[2]) : null);
+                object data = p.Length > 2 ? FromJson(p[2]) : null;
+                int dot = p[1].IndexOf('.');
+                if (dot < 0) Deliver(int.Parse(p[0]), byte.Parse(p[1]), data);
+                else if (PhotonNetwork.InRoom) PhotonView.Find(int.Parse(p[1][..dot]))?.Receive(p[1][(dot + 1)..], data == null ? Array.Empty<object>() : data as object[] ?? new[] { data });
             });
         }
     }

@@ -92,13 +92,10 @@ namespace UnityEngine
             }
         }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => GetUVs(0); set => _uvs[0] = (Vector2[])value.Clone(); }
-        public int[] triangles { get => _triangles.SelectMany(t => t).ToArray(); set { subMeshCount = 1; SetTriangles(value, 0); } }
+        public Vector3[] normals => (Vector3[])_normals.Clone();
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
-        public Vector2[] GetUVs(int channel) => _uvs.TryGetValue(channel, out var u) ? (Vector2[])u.Clone() : Array.Empty<Vector2>();
         public void SetTriangles(int[] tris, int submesh)
         {
             if (submesh >= subMeshCount) subMeshCount = submesh + 1;
@@ -155,6 +152,8 @@ namespace UnityEngine
                 ["Standard"] = new Shader("Standard", ("_Color", Color.white), ("_MainTex", null), ("_Metallic", 0f),
                     ("_Glossiness", 0.5f), ("_EmissionColor", Color.black)),
                 ["Diffuse"] = new Shader("Diffuse", ("_Color", Color.white), ("_MainTex", null)),
+                ["Semibot Body"] = new Shader("Semibot Body", ("_AlbedoColor", Color.white), ("_Color", Color.white), ("_EmissionColor", Color.black),
+                    ("_FresnelColor", Color.black), ("_Glossiness", 0.5f)),
             };
             return name != null && _known.TryGetValue(name, out var s) ? s : null;
         }
@@ -215,12 +214,10 @@ namespace UnityEngine
     {
         internal Color[] pixels;
         public TextureFormat format;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.format = format; Reinitialize(width, height); }
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { } // pixels live in memory only; there is no device to upload to
         private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Clamp(v, 0, n - 1);
     }
@@ -357,30 +354,27 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f;
+        public float intensity = 1f, range = 10f;
         public LightShadows shadows = LightShadows.None;
     }
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
+        public float fieldOfView = 60f, nearClipPlane = 0.3f, depth;
         public Rect rect = new Rect(0, 0, 1, 1);
         public RenderTexture targetTexture;
-        public int cullingMask = -1;
 
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
 
         public void CopyFrom(Camera other)
         {
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
-            depth = other.depth; rect = other.rect; targetTexture = other.targetTexture; cullingMask = other.cullingMask;
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; depth = other.depth; rect = other.rect; targetTexture = other.targetTexture;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
     }
 
     public sealed class Canvas : Behaviour
     {
-        public int sortingOrder;
         public Canvas rootCanvas
         {
             get
@@ -396,7 +390,6 @@ namespace UnityEngine
     {
         public bool enabled = true, isTrigger;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public sealed class BoxCollider : Collider
@@ -418,14 +411,13 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         public override Bounds bounds => sharedMesh ? Renderer.World(transform, sharedMesh.bounds) : base.bounds;
     }
 
     // Moves freely; the ground is the plane y = 0.
     public sealed class CharacterController : Collider
     {
-        public float height = 2f, radius = 0.5f, stepOffset = 0.3f, slopeLimit = 45f;
+        public float height = 2f, radius = 0.5f, stepOffset = 0.3f;
         public Vector3 center;
         public bool detectCollisions = true;
         [SerializeField] private bool _grounded;
@@ -445,7 +437,7 @@ namespace UnityEngine
     // Keeps velocities; forces change them. Torque uses mass in place of an inertia tensor.
     public sealed class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
+        public bool isKinematic;
         public float mass = 1f;
         public Vector3 linearVelocity, angularVelocity;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += Change(force, mode); }
