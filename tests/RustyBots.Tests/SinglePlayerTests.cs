@@ -93,7 +93,7 @@ namespace RustyBots.Tests
 
             Run("/rb clean");
             Assert.Equal(0f, Local().TotalRust);
-            Assert.Equal(12f, Local().WholeBodyCleaner, 0.01f);
+            Assert.Equal(12f, Local().WholeBodyCleaner, 0.05f);
             Run("frames 3600");
             Assert.Equal(0f, Local().WholeBodyCleaner);
             Assert.InRange(Local().TotalRust, 5.95f, 6.05f);

@@ -71,6 +71,8 @@ namespace StandIns
                     Say($"[menu]   {kind}{label}{(nth.TryGetValue(c, out int n) ? " #" + n : "")}{value}{where}");
                 }
             }
+            foreach (Camera cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled && !c.CompareTag("MainCamera")))
+                Say(string.Format(CultureInfo.InvariantCulture, "[menu] camera view \"{0}\" over the screen at ({1:0.00}, {2:0.00}) size ({3:0.00}, {4:0.00})", cam.name, cam.rect.x, cam.rect.y, cam.rect.width, cam.rect.height));
             if (MenuAPI.OpenedPopup != null) Say($"[menu] popup \"{Plain(MenuAPI.OpenedPopup.header)}\": {Plain(MenuAPI.OpenedPopup.content)} [yes|no]");
         }
 
