@@ -21,7 +21,7 @@ public class MenuTests
             Assert.Contains("button \"RustyBots\" at (-560, 0)", GameSession.Run("level menu", "menu"));
             string hub = GameSession.Run("click RustyBots", "menu");
             foreach (string s in new[] { "v0.1.0   MAIN MENU", "button \"Mod Settings\"", "button \"Test Lab  [F10]\"", "toggle \"Status HUD\" = ON",
-                "button \"Start Practice Run\"", "Repair Station: $4K   ·   Cleaner: $5K", "FIELD MANUAL" }) Assert.Contains(s, hub);
+                "button \"Start Practice Run\"", "Cleaner: $5K / Sandpaper: $3K", "FIELD MANUAL" }) Assert.Contains(s, hub);
             string settings = GameSession.Run("click Mod Settings", "menu");
             Assert.Contains("slider \"Rust Per Minute\" = 4.5/m", settings);
             Assert.Contains("slider \"Stainless Price\" = $5K", settings);
@@ -57,6 +57,17 @@ public class MenuTests
             config.Save();
             GameSession.Run("level menu");
         }
+    }
+
+    [Fact]
+    public void F10OverTheHubSwapsInTheLabAndClosingGivesTheGamePageBack()
+    {
+        string lab = GameSession.Run("level menu", "click RustyBots", "key F10", "menu");
+        Assert.Contains("page \"Test Lab\" (current)", lab);
+        Assert.DoesNotContain("page \"RustyBots\"", lab);
+        string closed = GameSession.Run("key F10", "menu");
+        Assert.Contains("page \"Main\" (current)", closed);
+        Assert.DoesNotContain("Test Lab", closed);
     }
 
     [Fact]
@@ -118,6 +129,6 @@ public class MenuTests
         GameSession.Run("click Go to Shop Level", "frames 30");
         Assert.True(SemiFunc.RunIsShop() && RustyTestLab.IsActive);
         Assert.Contains("[menu] page \"Main\" (current)", GameSession.Run("key F10", "click End Practice Run", "frames 30", "menu"));
-        Assert.False(File.Exists(StatsManager.SavePath(lab)));
+        Assert.False(RustyTestLab.IsActive || File.Exists(StatsManager.SavePath(lab)));
     }
 }

@@ -85,7 +85,7 @@ namespace RustyBots.Tests
 
                 // Guest: host snapshots and rules, rejection, notices, maintenance damage, feedback, requests to the master.
                 o = GameSession.Run("level menu", "level run", "/rb spawn sandpaper", "guest 1");
-                paper = Id(o, @"Instantiate \[""Items/Item RustyBots Sandpaper"",(\d+)");
+                paper = UnityEngine.Object.FindObjectOfType<RustyConsumableItem>().GetComponent<Photon.Pun.PhotonView>().ViewID.ToString();
                 o = GameSession.Run(Snapshot("true", "0.8"), "frames 3", "avatar", "hud");
                 Assert.Contains("RA OFF / LL 80  RL 80", o);
                 string slowed = Id(o, @"speed ([\d.]+),");
@@ -111,6 +111,29 @@ namespace RustyBots.Tests
                 Assert.Contains($"Semibot Repair Station — ${RustMechanics.RepairStationCostK(levels, 7, 3)}K", o);
                 Assert.Contains("[photon] -> MasterClient 182 [\"shop_repair\"]", o);
                 GameSession.Run("frames 60", "event 1 185");
+                Assert.True(GameDirector.instance.CameraImpact.strength > 0f);
+            }
+            finally { cfg.MonsterSeverChance.Value = chance; PhotonRoom.Leave(); GameSession.Run("level menu"); }
+        }
+
+        [Fact]
+        public void OwnOrOutOfReachPullsAndMalformedMessagesChangeNothing()
+        {
+            GameSession.Run("level menu");
+            var cfg = Plugin.Instance.ConfigData;
+            float chance = cfg.MonsterSeverChance.Value;
+            try
+            {
+                cfg.MonsterSeverChance.Value = 1f;
+                string o = GameSession.Run("host", "level run", $"join 2 {Alice} Alice", "frames 5", "grab Semibot Semibot rightarm 1.6", "frames 120",
+                    "grab Alice Semibot rightarm 6", "frames 120", Req("dmg", Alice, "50", "0", "0", "1", "0.3", "0.9"));
+                Assert.DoesNotContain("detached", o);
+                PhotonRoom.Leave();
+                o = GameSession.Run("level menu", "level run", "guest 1", $"event 1 186 [\"{Me}\",-5,0.0,1.0,0.0]", $"event 1 186 [\"{Me}\",10,0,1,0]", "avatar", "frames 30");
+                Assert.Contains("health 100,", o);
+                GameSession.Run("event 1 184 [99999,{\"x\":0.0,\"y\":1.0,\"z\":1.0},false]");
+                Assert.Equal(0f, GameDirector.instance.CameraImpact.strength);
+                GameSession.Run("event 1 184 [99999,{\"x\":0.0,\"y\":1.0,\"z\":1.0},true]");
                 Assert.True(GameDirector.instance.CameraImpact.strength > 0f);
             }
             finally { cfg.MonsterSeverChance.Value = chance; PhotonRoom.Leave(); GameSession.Run("level menu"); }

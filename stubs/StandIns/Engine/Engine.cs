@@ -16,7 +16,7 @@ namespace StandIns
         public const float FrameTime = 1f / 60f, FixedStep = 1f / 50f;
         private static readonly List<GameObject> Objects = new List<GameObject>();
         private static readonly List<(Object obj, float at)> PendingDestroy = new List<(Object, float)>();
-        private static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>(), KeysHeld = new HashSet<KeyCode>(), KeysUp = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>(), KeysHeld = new HashSet<KeyCode>(), KeysUp = new HashSet<KeyCode>(), Fresh = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> Holds = new Dictionary<KeyCode, int>();
         private static float _fixedAccumulator;
 
@@ -33,7 +33,8 @@ namespace StandIns
         public static IEnumerable<GameObject> RootObjects() => AllGameObjects().Where(g => g.transform.parent == null);
 
         public static void PressKey(KeyCode key) => HoldKey(key, 1);
-        public static void HoldKey(KeyCode key, int frames) => Holds[key] = Math.Max(frames, 1);
+        /// <summary>A new press: down on the next frame even when the key was held on the last one.</summary>
+        public static void HoldKey(KeyCode key, int frames) { Holds[key] = Math.Max(frames, 1); Fresh.Add(key); }
         internal static bool KeyDown(KeyCode k) => KeysDown.Contains(k);
         internal static bool KeyHeld(KeyCode k) => KeysHeld.Contains(k);
         internal static bool KeyUp(KeyCode k) => KeysUp.Contains(k);
@@ -73,7 +74,8 @@ namespace StandIns
             KeysUp.Clear();
             foreach (KeyCode k in KeysHeld) if (!Holds.ContainsKey(k)) KeysUp.Add(k);
             KeysDown.Clear();
-            foreach (KeyCode k in Holds.Keys) if (!KeysHeld.Contains(k)) KeysDown.Add(k);
+            foreach (KeyCode k in Holds.Keys) if (!KeysHeld.Contains(k) || Fresh.Contains(k)) KeysDown.Add(k);
+            Fresh.Clear();
             KeysHeld.Clear();
             foreach (KeyCode k in Holds.Keys.ToList())
             {

@@ -37,6 +37,7 @@ public class RunManager : MonoBehaviour
         levelCurrent = level;
         levelIsShop = level == ChangeLevelType.Shop;
         if (MenuManager.instance) MenuManager.instance.PageCloseAll();
+        if (level == ChangeLevelType.MainMenu && StatsManager.instance) StatsManager.instance.saveFileCurrent = ""; // no save is open at the main menu
         Engine.LoadScene(SceneNames[level]);
         GameWorld.BuildLevel(level);
     }

@@ -46,6 +46,7 @@ namespace StandIns
         private static IEnumerable<Component> Controls(MenuPage page) =>
             page.GetComponentsInChildren<Component>().Where(c => c is REPOElement || c is MenuButton);
 
+        private static bool Clickable(Component c) => c is REPOButton || c is REPOToggle || c is MenuButton;
         private static string Label(Component c) => Plain(c is REPOElement e ? e.Label : ((MenuButton)c).buttonText);
 
         private static void Menu()
@@ -54,7 +55,7 @@ namespace StandIns
             if (pages.Count == 0) Say("[menu] no menu open");
             // Controls sharing a label are numbered in the order `click label #n` counts them.
             var nth = new Dictionary<Component, int>();
-            foreach (var g in pages.SelectMany(Controls).GroupBy(Label).Where(g => g.Count() > 1))
+            foreach (var g in pages.SelectMany(Controls).Where(Clickable).GroupBy(Label).Where(g => g.Count() > 1))
                 foreach (var (c, i) in g.Select((c, i) => (c, i))) nth[c] = i + 1;
             foreach (MenuPage page in Enumerable.Reverse(pages))
             {
@@ -91,7 +92,7 @@ namespace StandIns
 
         private static void Click(string rest)
         {
-            Component c = Find(rest, x => x is REPOButton || x is REPOToggle || x is MenuButton);
+            Component c = Find(rest, Clickable);
             if (!c) { Say("[menu] no button \"" + rest.Trim() + "\""); return; }
             string label = Label(c);
             if (c is MenuButton b) b.OnSelect(); else ((REPOElement)c).Press();

@@ -1,5 +1,6 @@
 // Stand-in game's input lines for multiplayer: the master's avatar for a guest, players joining, players pulling limb handles.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -79,10 +80,19 @@ namespace StandIns
             Vector3 flat = new Vector3(limb.x - from.x, 0f, limb.z - from.z);
             Quaternion facing = flat.sqrMagnitude > 1e-4f ? Quaternion.LookRotation(flat) : grabber.transform.rotation;
             PhysGrabber pg = grabber.physGrabber;
+            float keep = pg.grabDistance;
             pg.grabDistance = flat.magnitude;
-            if (!pg.GrabStatic(handle)) { Say($"[game] {grabber.playerName} cannot grab that now"); return; }
+            if (!pg.GrabStatic(handle)) { pg.grabDistance = keep; Say($"[game] {grabber.playerName} cannot grab that now"); return; }
+            pg.StartCoroutine(RestoreOnRelease(pg, handle, pg.grabDistance, keep));
             grabber.Spawn(from - facing * Vector3.forward * metres, facing, false);
             Say($"[game] {grabber.playerName} grabs {owner.playerName}'s {part} and pulls it {metres.ToString("0.0#", CultureInfo.InvariantCulture)} m away");
+        }
+
+        // Once the grabber lets go of the handle, its hold distance is what it was before.
+        private static IEnumerator RestoreOnRelease(PhysGrabber pg, StaticGrabObject handle, float held, float keep)
+        {
+            while (pg && pg.grabbedStaticGrabObject == handle && handle) yield return null;
+            if (pg && pg.grabDistance == held) pg.grabDistance = keep;
         }
     }
 }
