@@ -49,18 +49,20 @@ namespace StandIns
             RealTime += FrameTime;
             UpdateKeys();
 
-            foreach (MonoBehaviour mb in Behaviours()) if (!mb.started && Runs(mb)) Lifecycle.StartBehaviour(mb);
+            // Behaviours added during this frame are not started yet, so one list serves the whole frame.
+            List<MonoBehaviour> behaviours = Behaviours();
+            foreach (MonoBehaviour mb in behaviours) if (!mb.started && Runs(mb)) Lifecycle.StartBehaviour(mb);
             _fixedAccumulator += DeltaTime;
             while (_fixedAccumulator >= FixedStep)
             {
                 _fixedAccumulator -= FixedStep;
                 InFixedStep = true;
-                foreach (MonoBehaviour mb in Behaviours()) if (mb.started && Runs(mb)) Lifecycle.Call(mb, "FixedUpdate");
+                foreach (MonoBehaviour mb in behaviours) if (mb.started && Runs(mb)) Lifecycle.Call(mb, "FixedUpdate");
                 InFixedStep = false;
             }
-            foreach (MonoBehaviour mb in Behaviours()) if (mb.started && Runs(mb)) Lifecycle.Call(mb, "Update");
+            foreach (MonoBehaviour mb in behaviours) if (mb.started && Runs(mb)) Lifecycle.Call(mb, "Update");
             Coroutines.Tick(false);
-            foreach (MonoBehaviour mb in Behaviours()) if (mb.started && Runs(mb)) Lifecycle.Call(mb, "LateUpdate");
+            foreach (MonoBehaviour mb in behaviours) if (mb.started && Runs(mb)) Lifecycle.Call(mb, "LateUpdate");
             Coroutines.Tick(true);
             FlushDestroy();
         }
