@@ -16,7 +16,7 @@ namespace StandIns
         public const float FrameTime = 1f / 60f, FixedStep = 1f / 50f;
         private static readonly List<GameObject> Objects = new List<GameObject>();
         private static readonly List<(Object obj, float at)> PendingDestroy = new List<(Object, float)>();
-        private static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>(), KeysHeld = new HashSet<KeyCode>(), KeysUp = new HashSet<KeyCode>(), Fresh = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>(), KeysHeld = new HashSet<KeyCode>(), Fresh = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> Holds = new Dictionary<KeyCode, int>();
         private static float _fixedAccumulator;
 
@@ -37,7 +37,6 @@ namespace StandIns
         public static void HoldKey(KeyCode key, int frames) { Holds[key] = Math.Max(frames, 1); Fresh.Add(key); }
         internal static bool KeyDown(KeyCode k) => KeysDown.Contains(k);
         internal static bool KeyHeld(KeyCode k) => KeysHeld.Contains(k);
-        internal static bool KeyUp(KeyCode k) => KeysUp.Contains(k);
 
         public static void RunFrames(int n) { for (int i = 0; i < n; i++) Step(); }
 
@@ -73,8 +72,6 @@ namespace StandIns
 
         private static void UpdateKeys()
         {
-            KeysUp.Clear();
-            foreach (KeyCode k in KeysHeld) if (!Holds.ContainsKey(k)) KeysUp.Add(k);
             KeysDown.Clear();
             foreach (KeyCode k in Holds.Keys) if (!KeysHeld.Contains(k) || Fresh.Contains(k)) KeysDown.Add(k);
             Fresh.Clear();

@@ -214,7 +214,6 @@ namespace UnityEngine
                     Lifecycle.Call(mb, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public sealed class Coroutine
@@ -246,7 +245,6 @@ namespace UnityEngine
     public class WaitForSeconds { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public class WaitForSecondsRealtime { internal readonly float seconds; public WaitForSecondsRealtime(float time) { seconds = time; } }
     public sealed class WaitForEndOfFrame { }
-    public sealed class WaitForFixedUpdate { }
 
     internal static class Debug
     {

@@ -36,7 +36,6 @@ namespace UnityEngine
     {
         public static bool GetKeyDown(KeyCode key) => Engine.KeyDown(key);
         public static bool GetKey(KeyCode key) => Engine.KeyHeld(key);
-        public static bool GetKeyUp(KeyCode key) => Engine.KeyUp(key);
     }
 
     public static class Application
