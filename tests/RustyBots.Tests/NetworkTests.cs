@@ -24,6 +24,8 @@ namespace RustyBots.Tests
             {
                 string o = GameSession.Run("level menu", "host", "level run", $"join 2 {Alice} Alice", "frames 5", "objects");
                 Assert.Equal(10, Count(o, "[objects] handle "));
+                // Held with a short pull, the limb stays on.
+                Assert.DoesNotContain("detached", GameSession.Run("grab Alice Semibot rightleg 0.1", "frames 300"));
                 o = GameSession.Run("grab Alice Semibot rightarm 1.6", "frames 90", "avatar", "objects");
                 Assert.Contains("Semibot's Right Arm detached (ripped off by Alice)", o);
                 Assert.Contains("\\\"Detached\\\":[false,true,false,false,false]", o);

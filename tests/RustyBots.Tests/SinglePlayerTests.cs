@@ -168,6 +168,7 @@ namespace RustyBots.Tests
             finally { show.Value = true; }
             Assert.DoesNotContain("CorrosionHUD", o);
             Assert.Contains("PromptHUD", o);
+            Assert.Contains("[hud] RustyBots_PromptHUD: Usage: /rb sever <leftarm|rightarm|leftleg|rightleg|head|arms|legs>", Run("/rb sever wing", "hud"));
             o = Run("level lobby", "hud");
             Assert.DoesNotContain("CorrosionHUD", o);
             Assert.DoesNotContain("PromptHUD", o);

@@ -61,7 +61,7 @@ namespace StandIns
             foreach (SemiUI panel in HUDCanvas.instance.GetComponentsInChildren<SemiUI>())
             {
                 if (panel.hidden) continue;
-                string text = string.Join(" | ", panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => Regex.Replace(Regex.Replace(t.text ?? "", "<pos=[^>]*>", "  "), "<[^>]*>", "").Trim().Replace("\r", "").Replace("\n", " / ")).Where(t => t.Length > 0));
+                string text = string.Join(" | ", panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => Regex.Replace(Regex.Replace(t.text ?? "", "<pos=[^>]*>", "  "), MenuLines.RichTags, "").Trim().Replace("\r", "").Replace("\n", " / ")).Where(t => t.Length > 0));
                 Say($"[hud] {panel.name}: {text}");
                 shown++;
             }

@@ -13,7 +13,9 @@ namespace StandIns
     public static class MenuLines
     {
         private static void Say(string line) => Console.Out.WriteLine(line);
-        private static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]*>", "").Replace("\r", "").Replace("\n", " / ").Trim();
+        // The rich-text tags the plug-in writes; TextMeshPro shows any other text in angle brackets as it is.
+        internal const string RichTags = "</?(color|b|pos)(=[^>]*)?>";
+        private static string Plain(string s) => Regex.Replace(s ?? "", RichTags, "").Replace("\r", "").Replace("\n", " / ").Trim();
 
         public static void RegisterInputLines()
         {

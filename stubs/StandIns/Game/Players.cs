@@ -290,6 +290,8 @@ public class PhysGrabber : MonoBehaviour
     public PlayerAvatar playerAvatar;
     public bool grabbed;
     public float grabStrength = 1f, grabRange = 4f, grabDistance = 1f, grabDisableTimer;
+    // The camera only turns left and right, so the hold point keeps the grabbed handle's height above or below the eyes.
+    private float grabHeight;
     public Vector3 physGrabPointPullerPosition;
     public StaticGrabObject grabbedStaticGrabObject;
 
@@ -301,6 +303,7 @@ public class PhysGrabber : MonoBehaviour
         grabbedStaticGrabObject = target;
         target.playerGrabbing.Add(this);
         target.grabbed = true;
+        grabHeight = playerAvatar && playerAvatar.localCamera ? target.transform.position.y - playerAvatar.localCamera.GetOverrideTransform().position.y : 0f;
         PlayerAvatarRightArm arm = playerAvatar && playerAvatar.playerAvatarVisuals ? playerAvatar.playerAvatarVisuals.playerAvatarRightArm : null;
         if (arm && arm.grabberClawParent) arm.grabberClawParent.gameObject.SetActive(true);
         return true;
@@ -331,7 +334,7 @@ public class PhysGrabber : MonoBehaviour
         if (grabbed && playerAvatar && playerAvatar.localCamera)
         {
             Transform cam = playerAvatar.localCamera.GetOverrideTransform();
-            physGrabPointPullerPosition = cam.position + cam.forward * grabDistance;
+            physGrabPointPullerPosition = cam.position + cam.forward * grabDistance + Vector3.up * grabHeight;
         }
         int strength = StatsManager.instance && playerAvatar ? StatsManager.instance.playerUpgradeStrength.GetValueOrDefault(playerAvatar.steamID ?? "", 0) : 0;
         grabStrength = 1f + strength * 0.2f;
