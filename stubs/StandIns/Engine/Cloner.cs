@@ -15,7 +15,7 @@ namespace StandIns
     {
         private static readonly Dictionary<Type, FieldInfo[]> FieldCache = new Dictionary<Type, FieldInfo[]>();
 
-        internal static T Clone<T>(T original, Transform parent, Vector3? position, Quaternion? rotation) where T : Object
+        internal static T Clone<T>(T original, Transform parent) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -51,9 +51,7 @@ namespace StandIns
                 CopyFields(from, to, map);
             }
             root.name = source.name + "(Clone)";
-            Transform rt = root.transform;
-            rt.RawSetParent(parent);
-            if (position.HasValue) rt.SetPositionAndRotation(position.Value, rotation ?? Quaternion.identity);
+            root.transform.RawSetParent(parent);
             if (root.activeInHierarchy) Lifecycle.Activate(root);
             return (T)map[original];
         }

@@ -15,7 +15,7 @@ namespace StandIns
     {
         public const float FrameTime = 1f / 60f, FixedStep = 1f / 50f;
         private static readonly List<GameObject> Objects = new List<GameObject>();
-        private static readonly List<(Object obj, float at)> PendingDestroy = new List<(Object, float)>();
+        private static readonly List<Object> PendingDestroy = new List<Object>();
         private static readonly HashSet<KeyCode> KeysDown = new HashSet<KeyCode>(), KeysHeld = new HashSet<KeyCode>(), Fresh = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> Holds = new Dictionary<KeyCode, int>();
         private static float _fixedAccumulator;
@@ -83,13 +83,13 @@ namespace StandIns
             }
         }
 
-        public static void QueueDestroy(Object obj, float delay = 0f) => PendingDestroy.Add((obj, GameTime + delay));
+        public static void QueueDestroy(Object obj) => PendingDestroy.Add(obj);
 
         private static void FlushDestroy()
         {
-            var due = PendingDestroy.Where(p => p.at <= GameTime + 1e-6f).ToList();
-            PendingDestroy.RemoveAll(p => p.at <= GameTime + 1e-6f);
-            foreach (var (obj, _) in due) DestroyNow(obj);
+            var due = PendingDestroy.ToList();
+            PendingDestroy.Clear();
+            foreach (Object obj in due) DestroyNow(obj);
             Objects.RemoveAll(g => !g);
         }
 
@@ -135,7 +135,7 @@ namespace StandIns
             foreach (GameObject root in RootObjects().ToList())
                 if (!root.dontDestroyOnLoad) DestroyNow(root);
             Objects.RemoveAll(g => !g);
-            PendingDestroy.RemoveAll(p => !p.obj);
+            PendingDestroy.RemoveAll(o => !o);
             SceneName = sceneName;
             SceneManager.RaiseSceneLoaded(new Scene(sceneName));
         }

@@ -71,7 +71,7 @@ public class RoomVolumeCheck : MonoBehaviour
     }
 }
 
-public static class ValuableVolume { public enum Type { Tiny, Small, Medium, Big } }
+public static class ValuableVolume { public enum Type { Tiny, Small, Medium } }
 public class Value : ScriptableObject { public float valueMin, valueMax; }
 public class Durability : ScriptableObject { public float fragility, durability; }
 public class PhysAttribute : ScriptableObject { public float mass; }
@@ -93,11 +93,11 @@ public class ValuableObject : MonoBehaviour
     }
 }
 
-public class ColorPresets : ScriptableObject { public Color colorMain = Color.white, colorLight = Color.white, colorDark = Color.gray; }
+public class ColorPresets : ScriptableObject { }
 
 public class Item : ScriptableObject
 {
-    public enum Status { Live, Disabled }
+    public enum Status { Live }
     public Status status;
     public bool disabled, maxPurchase, physicalItem = true;
     public string itemName = "", description = "";

@@ -57,7 +57,7 @@ public class RunManager : MonoBehaviour
 
 public class GameManager : MonoBehaviour
 {
-    public enum LobbyTypes { Private, Public }
+    public enum LobbyTypes { Private }
     public static GameManager instance;
     public int gameMode;
     public bool connectRandom;

@@ -10,7 +10,7 @@ public enum MenuPageIndex { Main, Lobby, Escape, Settings, Popup }
 
 public class MenuPage : MonoBehaviour
 {
-    public enum PageState { Opening, Active, Inactive, Closing, Closed }
+    public enum PageState { Active, Inactive, Closing, Closed }
     public PageState currentPageState = PageState.Closed;
     public MenuPage pageUnderThisPage, parentPage;
     public MenuPageIndex menuPageIndex = MenuPageIndex.Popup;

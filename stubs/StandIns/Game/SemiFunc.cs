@@ -9,8 +9,8 @@ public enum InputKey { Jump, Interact }
 public static class SemiFunc
 {
     public enum CosmeticType { ArmLRight, ArmRRight, LegLRight, LegRRight, Head, MaterialHorns, MaterialForearm, MaterialIvory, MaterialCorset, MaterialTail, MaterialHead, MaterialEyes, MaterialEyebrows, MaterialMouth }
-    public enum itemVolume { small, medium, large }
-    public enum itemType { healthPack, tool, item_upgrade }
+    public enum itemVolume { small, medium }
+    public enum itemType { healthPack, tool }
     public enum emojiIcon { Emoji_None }
     public enum itemSecretShopType { None }
 

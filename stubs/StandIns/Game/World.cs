@@ -1,5 +1,4 @@
 // Stand-in for the host game's world: persistent managers, Resources donors and the objects of each level.
-using System.Collections.Generic;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using MenuLib.MonoBehaviors;
-using TMPro;
 using UnityEngine;
 
 namespace MenuLib

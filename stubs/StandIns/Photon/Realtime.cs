@@ -5,7 +5,7 @@ using ExitGames.Client.Photon;
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { All = 1, MasterClient = 2 }
 
     public sealed class Player
     {

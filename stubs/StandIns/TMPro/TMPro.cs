@@ -5,10 +5,10 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, UpperCase = 16 }
+    public enum TextAlignmentOptions { TopLeft, TopRight, Center, BottomLeft }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1 }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow }
 
     public class TMP_FontAsset : ScriptableObject
     {

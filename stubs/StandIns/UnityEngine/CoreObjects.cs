@@ -5,12 +5,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using StandIns;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -38,7 +37,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void Destroy(Object obj) { if (obj) Engine.QueueDestroy(obj); }
-        public static void Destroy(Object obj, float t) { if (obj) Engine.QueueDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) Engine.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object obj)
         {
@@ -46,10 +44,7 @@ namespace UnityEngine
             if (go) go.transform.root.gameObject.dontDestroyOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, position, rotation);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
@@ -101,13 +96,10 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => new Scene(Engine.SceneName);
 
         public void SetActive(bool value)
         {
@@ -164,7 +156,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             Subtree().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -186,13 +177,10 @@ namespace UnityEngine
 
         public GameObject gameObject { get => _gameObject; internal set => _gameObject = value; }
         public Transform transform => _gameObject?.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -238,7 +226,6 @@ namespace UnityEngine
             Coroutines.Advance(co);
             return co;
         }
-        public void StopCoroutine(Coroutine co) { if (co != null) { co.done = true; coroutines.Remove(co); } }
         public void StopAllCoroutines() { foreach (Coroutine co in coroutines) co.done = true; coroutines.Clear(); }
     }
 
@@ -248,9 +235,6 @@ namespace UnityEngine
 
     internal static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine("[Info   :   Unity Log] " + message);
-        public static void LogWarning(object message) => Console.Out.WriteLine("[Warning:   Unity Log] " + message);
         public static void LogError(object message) => Console.Out.WriteLine("[Error  :   Unity Log] " + message);
-        public static void LogException(Exception e) => LogError(e);
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using StandIns;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -17,8 +16,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => Engine.FrameTime;
         public static float realtimeSinceStartup => Engine.RealTime;
         public static float fixedDeltaTime => Engine.FixedStep;
-        public static float timeScale { get => Engine.TimeScale; set => Engine.TimeScale = value; }
-        public static int frameCount => Engine.FrameCount;
     }
 
     public enum KeyCode
@@ -59,7 +56,6 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object =>
             Assets.Where(a => a.path == path && a.asset).Select(a => Pick<T>(a.asset)).FirstOrDefault(x => x);
 
-        public static Object Load(string path) => Load<Object>(path);
 
         public static T[] LoadAll<T>(string path) where T : Object
         {
@@ -81,17 +77,11 @@ namespace UnityEngine
     {
         public static Texture2D CaptureScreenshotAsTexture() => null;
     }
-
-    public static class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
-    }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 }
 
 namespace UnityEngine.SceneManagement
@@ -100,15 +90,13 @@ namespace UnityEngine.SceneManagement
     {
         public Scene(string name) { this.name = name; }
         public string name { get; }
-        public bool isLoaded => true;
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => new Scene(Engine.SceneName);
 
         internal static void RaiseSceneLoaded(Scene scene)
         {

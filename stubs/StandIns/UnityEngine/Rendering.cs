@@ -1,29 +1,25 @@
 // Stand-in for the Unity engine (UnityEngine): renderers, meshes, materials, textures, lights, cameras, colliders, physics.
 // No graphics device and no physics scene: state is kept and computed, nothing is drawn or simulated.
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    [Flags] public enum CollisionFlags { None = 0, Below = 4 }
 
     public class Renderer : Component
     {
@@ -37,19 +33,6 @@ namespace UnityEngine
             set { var m = _materials.Length > 0 ? (Material[])_materials.Clone() : new Material[1]; m[0] = value; _materials = m; }
         }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
-        // Reading material(s) gives this renderer its own copies, as the engine does.
-        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get
-            {
-                var m = (Material[])_materials.Clone();
-                for (int i = 0; i < m.Length; i++)
-                    if (m[i] && !m[i].name.EndsWith(" (Instance)")) m[i] = new Material(m[i]) { name = m[i].name + " (Instance)" };
-                return sharedMaterials = m;
-            }
-            set => sharedMaterials = value;
-        }
         public Bounds bounds
         {
             get { var f = GetComponent<MeshFilter>(); return World(transform, f && f.sharedMesh ? f.sharedMesh.bounds : default); }
@@ -70,12 +53,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
     {
-        private Vector3[] _vertices = Array.Empty<Vector3>(), _normals = Array.Empty<Vector3>();
+        private Vector3[] _vertices = Array.Empty<Vector3>();
         private readonly Dictionary<int, Vector2[]> _uvs = new Dictionary<int, Vector2[]>();
         private readonly List<int[]> _triangles = new List<int[]> { Array.Empty<int>() };
         public IndexFormat indexFormat = IndexFormat.UInt16;
@@ -92,7 +74,6 @@ namespace UnityEngine
             }
         }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public Vector3[] normals => (Vector3[])_normals.Clone();
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
@@ -101,7 +82,6 @@ namespace UnityEngine
             if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             _triangles[submesh] = (int[])tris.Clone();
         }
-        public int[] GetTriangles(int submesh) => (int[])_triangles[submesh].Clone();
 
         public void RecalculateBounds()
         {
@@ -110,18 +90,7 @@ namespace UnityEngine
             bounds = b;
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            foreach (var t in _triangles)
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    var f = Vector3.Cross(_vertices[t[i + 1]] - _vertices[t[i]], _vertices[t[i + 2]] - _vertices[t[i]]);
-                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
+        public void RecalculateNormals() { } // nothing is lit, so no normals are kept
     }
 
     public sealed class Shader : Object
@@ -180,20 +149,15 @@ namespace UnityEngine
         public bool HasProperty(int id) => shader && shader.defaults.ContainsKey(id);
         public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
         public void SetFloat(int id, float v) => _props[id] = v;
-        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
         public float GetFloat(int id) => _props.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
         public void SetColor(int id, Color c) => _props[id] = c;
         public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
         public Color GetColor(int id) => _props.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public void SetTexture(string n, Texture t) => SetTexture(Shader.PropertyToID(n), t);
         public void SetTexture(int id, Texture t) => _props[id] = t;
-        public Texture GetTexture(string n) => GetTexture(Shader.PropertyToID(n));
         public Texture GetTexture(int id) => _props.TryGetValue(id, out var v) ? v as Texture : null;
 
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
 
         public void CopyPropertiesFromMaterial(Material m)
         {
@@ -217,127 +181,16 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.format = format; Reinitialize(width, height); }
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
         public void Apply() { } // pixels live in memory only; there is no device to upload to
-        private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Clamp(v, 0, n - 1);
     }
 
-    public sealed class RenderTexture : Texture
-    {
-        public int depth;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-    }
+    public sealed class RenderTexture : Texture { }
 
-    // PNG: 8-bit, non-interlaced grey/grey-alpha/RGB/RGBA; rows stored top first, texture rows bottom first.
+    // No graphics device: images are neither decoded nor encoded.
     public static class ImageConversion
     {
-        private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            int w = tex.width, h = tex.height, stride = w * 4 + 1;
-            var rows = new byte[h * stride];
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    Color c = tex.pixels[(h - 1 - y) * w + x];
-                    int o = y * stride + 1 + x * 4;
-                    rows[o] = Byte(c.r); rows[o + 1] = Byte(c.g); rows[o + 2] = Byte(c.b); rows[o + 3] = Byte(c.a);
-                }
-            var idat = new MemoryStream();
-            using (var z = new ZLibStream(idat, CompressionLevel.Optimal, true)) z.Write(rows);
-            var ihdr = new byte[13];
-            BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
-            BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
-            ihdr[8] = 8; ihdr[9] = 6;
-            var png = new MemoryStream();
-            png.Write(Signature);
-            Chunk(png, "IHDR", ihdr); Chunk(png, "IDAT", idat.ToArray()); Chunk(png, "IEND", Array.Empty<byte>());
-            return png.ToArray();
-        }
-
-        public static bool LoadImage(this Texture2D tex, byte[] data)
-        {
-            if (data == null || data.Length < 8 || !data.AsSpan(0, 8).SequenceEqual(Signature)) return false;
-            try
-            {
-                int w = 0, h = 0, ch = 0;
-                var idat = new MemoryStream();
-                for (int p = 8; p + 8 <= data.Length;)
-                {
-                    int len = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(p));
-                    string type = Encoding.ASCII.GetString(data, p + 4, 4);
-                    p += 8;
-                    if (type == "IHDR")
-                    {
-                        w = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(p)); h = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(p + 4));
-                        ch = data[p + 8] != 8 || data[p + 12] != 0 ? 0 : data[p + 9] switch { 0 => 1, 4 => 2, 2 => 3, 6 => 4, _ => 0 };
-                        if (ch == 0) return false;
-                    }
-                    else if (type == "IDAT") idat.Write(data, p, len);
-                    else if (type == "IEND") break;
-                    p += len + 4;
-                }
-                if (w <= 0 || h <= 0) return false;
-                idat.Position = 0;
-                var raw = new MemoryStream();
-                using (var z = new ZLibStream(idat, CompressionMode.Decompress)) z.CopyTo(raw);
-                byte[] r = raw.ToArray();
-                int stride = w * ch;
-                if (r.Length < h * (stride + 1)) return false;
-                byte[] prev = new byte[stride], cur = new byte[stride];
-                tex.Reinitialize(w, h);
-                for (int y = 0; y < h; y++)
-                {
-                    int f = r[y * (stride + 1)];
-                    Array.Copy(r, y * (stride + 1) + 1, cur, 0, stride);
-                    for (int i = 0; i < stride; i++)
-                    {
-                        int a = i >= ch ? cur[i - ch] : 0, b = prev[i], c = i >= ch ? prev[i - ch] : 0;
-                        cur[i] = (byte)(cur[i] + f switch { 1 => a, 2 => b, 3 => (a + b) / 2, 4 => Paeth(a, b, c), _ => 0 });
-                    }
-                    for (int x = 0; x < w; x++)
-                    {
-                        int o = x * ch;
-                        float g = cur[o] / 255f;
-                        tex.pixels[(h - 1 - y) * w + x] = ch switch
-                        {
-                            1 => new Color(g, g, g),
-                            2 => new Color(g, g, g, cur[o + 1] / 255f),
-                            3 => new Color(g, cur[o + 1] / 255f, cur[o + 2] / 255f),
-                            _ => new Color(g, cur[o + 1] / 255f, cur[o + 2] / 255f, cur[o + 3] / 255f),
-                        };
-                    }
-                    (prev, cur) = (cur, prev);
-                }
-                return true;
-            }
-            catch (Exception e) when (e is InvalidDataException || e is ArgumentException || e is IndexOutOfRangeException) { return false; }
-        }
-
-        private static byte Byte(float v) => (byte)Math.Clamp((int)MathF.Round(v * 255f), 0, 255);
-
-        private static int Paeth(int a, int b, int c)
-        {
-            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-        }
-
-        private static void Chunk(Stream s, string type, byte[] data)
-        {
-            var head = new byte[8];
-            BinaryPrimitives.WriteInt32BigEndian(head, data.Length);
-            Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in head.Skip(4).Concat(data))
-            {
-                crc ^= b;
-                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            var tail = new byte[4];
-            BinaryPrimitives.WriteUInt32BigEndian(tail, ~crc);
-            s.Write(head); s.Write(data); s.Write(tail);
-        }
+        public static byte[] EncodeToPNG(this Texture2D tex) => throw new NotSupportedException("The stand-in has no graphics device to encode a PNG.");
+        public static bool LoadImage(this Texture2D tex, byte[] data) => false;
     }
 
     public sealed class Sprite : Object
@@ -453,16 +306,15 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     // The stand-in world has no physics scene, so there are no colliders to hit: every cast misses.
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
