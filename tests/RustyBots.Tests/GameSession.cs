@@ -17,7 +17,7 @@ namespace RustyBots.Tests
         public static string ConfigFile => Path.Combine(GameDir, "BepInEx", "config", Plugin.PluginGuid + ".cfg");
 
         /// <summary>Boots the game once (the plug-in's DLL copied to BepInEx/plugins, as the build does for the program).</summary>
-        public static string Boot(Action<string> beforeStart = null)
+        public static string Boot()
         {
             if (_booted) return "";
             _booted = true;
@@ -25,7 +25,6 @@ namespace RustyBots.Tests
             string plugins = Path.Combine(GameDir, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
             File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "RustyBots.dll"));
-            beforeStart?.Invoke(GameDir);
             Console.SetOut(Output);
             StandIns.Boot.Start(GameDir);
             return BootOutput = Take();

@@ -11,7 +11,7 @@ public class MenuTests
     static string P2At(string output) => Regex.Match(output, @"\[avatar\] Local P2 at (\([^)]*\))").Groups[1].Value;
 
     [Fact]
-    public void Job15_EntryButtonsHubSettingsDefaultsAndTestLabKey()
+    public void EntryButtonsHubSettingsDefaultsAndTestLabKey()
     {
         GameSession.Boot();
         ConfigFile config = Plugin.Instance.Config;
@@ -71,7 +71,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void Job16_PracticeRunWithLocalP2AndTheLabTools()
+    public void PracticeRunWithLocalP2AndTheLabTools()
     {
         GameSession.Run("level menu");
         var rate = Plugin.Instance.ConfigData.RustUnitsPerMinute;

@@ -12,7 +12,7 @@ public class PersistenceTests
     static string Sidecar(string name) => Path.Combine(GameSession.GameDir, "BepInEx", "config", "RustyBots", "saves", name + ".rustybots.json");
 
     [Fact]
-    public void Job14_RustCoatAndLostPartsComeBackWithTheSave()
+    public void RustCoatAndLostPartsComeBackWithTheSave()
     {
         string saved = Status(GameSession.Run("level menu", "level run", "/rb rust 50 leftarm", "/rb sand leftleg", "/rb sever rightleg", "/rb status", "save job14", "/rb status"));
         Assert.Matches(@"L-Arm:50r/0c .*L-Leg:0r/30c R-Leg:SEVERED", saved);
