@@ -1,5 +1,7 @@
-// The stand-in game program: boots the game at its main menu, loads the plug-ins from
-// BepInEx/plugins under the game folder, then reads the player's input lines from standard input.
+/*
+ * The stand-in game program: boots the game at its main menu, loads the plug-ins from
+ * BepInEx/plugins under the game folder, then reads the player's input lines from standard input.
+ */
 using System;
 using StandIns;
 

@@ -1,3 +1,8 @@
+/*
+ * Job 17: `/rb autotest DIR` is refused in a level and, from the main menu, runs every stage of the
+ * plug-in's automated suite on the stand-in game, writes autotest_report.md and autotest_done.txt,
+ * and returns to the main menu.
+ */
 using System.IO;
 using Xunit;
 

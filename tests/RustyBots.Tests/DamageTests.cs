@@ -1,3 +1,9 @@
+/*
+ * Jobs 5 and 6: enemy hits, other players' hits and heavy falls sever parts into priced valuables
+ * under their own chances and cooldown; losing the head kills, and the revival head revives its
+ * owner at extraction or in a ready truck with the head back and lost limbs still lost; a death by
+ * the game keeps the game's own death head.
+ */
 using Xunit;
 
 namespace RustyBots.Tests

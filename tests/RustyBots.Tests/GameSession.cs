@@ -1,3 +1,7 @@
+/*
+ * The tests' game: boots the stand-in game once per test process in a fresh game folder, with the
+ * plug-in's DLL in BepInEx/plugins, feeds it input lines and returns what it printed.
+ */
 using System;
 using System.IO;
 using StandIns;

@@ -1,3 +1,8 @@
+/*
+ * Jobs 10 and 11: the shop items' prices, use, rejection and consumption (Stainless Cleaner, Rust
+ * Sandpaper, Repair Pod), and the shop repair station that repairs the team for the level's price
+ * and refuses without money, out of range or when nothing needs repair.
+ */
 using UnityEngine;
 using Xunit;
 

@@ -1,3 +1,8 @@
+/*
+ * Jobs 15 and 16: the entry buttons in the game's menus, the Hub, Settings sliders and toggles
+ * saved to the config, Defaults with confirmation, F10 and the Test Lab; a practice run with Local
+ * P2 and the lab's body controls, spawns, marks and report.
+ */
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -1,3 +1,8 @@
+/*
+ * Jobs 12 and 13: the co-op limb rip in a room and against Local P2; the host's snapshots, checks
+ * of guest requests, notices, prices and late joiners; a guest applying the host's state and rules;
+ * and pulls and messages that must change nothing.
+ */
 using System.Text.RegularExpressions;
 using StandIns;
 using Xunit;

@@ -1,3 +1,7 @@
+/*
+ * Job 14: the run's sidecar save beside the game's save: rust, coat and lost parts come back with a
+ * load, an older game save and a corrupt sidecar load clean, and a practice run is never saved.
+ */
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -1,3 +1,8 @@
+/*
+ * The rules the jobs rest on: RustState's corrosion, cleaners, severing and snapshots,
+ * PartInfo.TryParse, PartPrices, RustMechanics' penalties and sever chances, RunPersistence.Decode
+ * and RestoreStates, RunRules.IsValid and ShopRepairStationBay.IsValidPose.
+ */
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;

@@ -1,3 +1,7 @@
+/*
+ * Jobs 2, 3, 4, 7, 8 and 9 in single player: the chat and console commands, the debug hotkeys,
+ * passive corrosion, the body's lost limbs and rust, the speed and grab penalties, and the HUD.
+ */
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -7,7 +11,6 @@ using static RustyBots.Tests.GameSession;
 
 namespace RustyBots.Tests
 {
-    // Jobs 2, 3, 4, 7, 8 and 9: the local player's commands, hotkeys, corrosion, body, penalties and HUD in single player.
     public class SinglePlayerTests
     {
         static RustState Local() => Plugin.Instance.Network.GetOrCreateState(GameWorld.LocalSteamId);

@@ -1,3 +1,7 @@
+/*
+ * Job 1: the game loads the plug-in, which writes its config, registers its prefabs, items and
+ * commands and answers them.
+ */
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -6,7 +10,6 @@ using Xunit;
 
 namespace RustyBots.Tests
 {
-    // Job 1: the game loads the plug-in, which writes its config, registers its prefabs, items and commands and answers them.
     public class StartTests
     {
         [Fact]

@@ -1,4 +1,6 @@
-// Stand-in for BepInEx: the plug-in base class, the plug-in attributes and the folder paths.
+/*
+ * Stand-in for BepInEx: the plug-in base class, the plug-in attributes and the folder paths.
+ */
 using System;
 using System.IO;
 using BepInEx.Configuration;

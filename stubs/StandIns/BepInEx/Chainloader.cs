@@ -1,4 +1,7 @@
-// Stand-in for BepInEx's chainloader: loads the plug-in assemblies and starts each [BepInPlugin] class on its own GameObject.
+/*
+ * Stand-in for BepInEx's chainloader: loads the plug-in assemblies and starts each [BepInPlugin]
+ * class on its own GameObject.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,7 @@
-// Stand-in for BepInEx's configuration: a .cfg file of sections and keys with descriptions, defaults and value ranges.
+/*
+ * Stand-in for BepInEx's configuration: a .cfg file of sections and keys with descriptions,
+ * defaults and value ranges.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;

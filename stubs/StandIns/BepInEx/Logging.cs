@@ -1,4 +1,7 @@
-// Stand-in for BepInEx's logging: a named log source that prints `[Level  :    Source] text` to standard output.
+/*
+ * Stand-in for BepInEx's logging: a named log source that prints `[Level  :    Source] text` to
+ * standard output.
+ */
 using System;
 
 namespace BepInEx.Logging

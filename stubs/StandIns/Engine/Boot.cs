@@ -1,4 +1,6 @@
-// Stand-in game's start: the game folder, the host game at its main menu, BepInEx's chainloader.
+/*
+ * Stand-in game's start: the game folder, the host game at its main menu, BepInEx's chainloader.
+ */
 using System.IO;
 using UnityEngine;
 

@@ -1,6 +1,8 @@
-// Stand-in for the Unity engine's Instantiate: a deep copy of a game object hierarchy whose
-// components are new instances with their public and [SerializeField] fields copied and their
-// references into the copied hierarchy pointed at the copies.
+/*
+ * Stand-in for the Unity engine's Instantiate: a deep copy of a game object hierarchy whose
+ * components are new instances with their public and [SerializeField] fields copied and their
+ * references into the copied hierarchy pointed at the copies.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;

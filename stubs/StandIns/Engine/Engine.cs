@@ -1,5 +1,7 @@
-// Stand-in for the Unity engine's player loop: frames, fixed steps, life-cycle calls, coroutines,
-// destruction at the end of a frame and scene changes. Simulated time: 1/60 s a frame.
+/*
+ * Stand-in for the Unity engine's player loop: frames, fixed steps, life-cycle calls, coroutines,
+ * destruction at the end of a frame and scene changes. Simulated time: 1/60 s a frame.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,7 @@
-// Stand-in game's input: the player's part as text lines (see README). Each line runs one frame
-// unless it says otherwise; `frames`, `key`, `hold` and `quit` are the engine's own lines.
+/*
+ * Stand-in game's input: the player's part as text lines (see README). Each line runs one frame
+ * unless it says otherwise; `frames`, `key`, `hold` and `quit` are the engine's own lines.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,6 @@
-// Stand-in for the host game's chat/console command handler (namespace DebugCommandHandler).
+/*
+ * Stand-in for the host game's chat/console command handler (namespace DebugCommandHandler).
+ */
 using System;
 using System.Collections.Generic;
 using System.Linq;

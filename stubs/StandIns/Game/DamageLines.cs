@@ -1,4 +1,6 @@
-// Stand-in game's input lines for harm and rescue in the host game: hurt, truck, extract.
+/*
+ * Stand-in game's input lines for harm and rescue in the host game: hurt, truck, extract.
+ */
 using System;
 using System.Globalization;
 using System.Linq;

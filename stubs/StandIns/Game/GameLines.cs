@@ -1,4 +1,7 @@
-// Stand-in game's input lines for the host game: chat, console, suggestions, levels and what the player sees.
+/*
+ * Stand-in game's input lines for the host game: chat, console, suggestions, levels and what the
+ * player sees.
+ */
 using System;
 using System.Globalization;
 using System.Linq;

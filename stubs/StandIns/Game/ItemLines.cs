@@ -1,4 +1,7 @@
-// Stand-in game's input line for the host game's items: pick one up, hold it in front of you and switch it on.
+/*
+ * Stand-in game's input line for the host game's items: pick one up, hold it in front of you and
+ * switch it on.
+ */
 using System;
 using System.Linq;
 using UnityEngine;

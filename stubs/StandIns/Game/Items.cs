@@ -1,4 +1,6 @@
-// Stand-in for the host game's grabbable objects, valuables and items.
+/*
+ * Stand-in for the host game's grabbable objects, valuables and items.
+ */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

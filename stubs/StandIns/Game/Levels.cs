@@ -1,4 +1,7 @@
-// Stand-in for the host game's run flow and level objects: managers, level generator, extraction, truck, shop.
+/*
+ * Stand-in for the host game's run flow and level objects: managers, level generator, extraction,
+ * truck, shop.
+ */
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,7 @@
-// Stand-in game's input lines for the menus: print the open pages, press a button, set a toggle or slider, answer the popup.
+/*
+ * Stand-in game's input lines for the menus: print the open pages, press a button, set a toggle or
+ * slider, answer the popup.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;

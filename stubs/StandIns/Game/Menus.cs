@@ -1,4 +1,6 @@
-// Stand-in for the host game's menus: the menu manager, pages and their buttons.
+/*
+ * Stand-in for the host game's menus: the menu manager, pages and their buttons.
+ */
 using System;
 using System.Collections.Generic;
 using System.Linq;

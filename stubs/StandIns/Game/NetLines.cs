@@ -1,4 +1,7 @@
-// Stand-in game's input lines for multiplayer: the master's avatar for a guest, players joining, players pulling limb handles.
+/*
+ * Stand-in game's input lines for multiplayer: the master's avatar for a guest, players joining,
+ * players pulling limb handles.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;

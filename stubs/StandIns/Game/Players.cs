@@ -1,4 +1,7 @@
-// Stand-in for the host game's player: avatar, visuals, controller, health, tumble, grabber, death head, enemies.
+/*
+ * Stand-in for the host game's player: avatar, visuals, controller, health, tumble, grabber, death
+ * head, enemies.
+ */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

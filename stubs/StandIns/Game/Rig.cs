@@ -1,4 +1,6 @@
-// Stand-in for the host game's player prefab: builds a PlayerAvatar and its whole rig in code.
+/*
+ * Stand-in for the host game's player prefab: builds a PlayerAvatar and its whole rig in code.
+ */
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;

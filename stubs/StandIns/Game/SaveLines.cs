@@ -1,4 +1,7 @@
-// Stand-in game's input lines for the host game's save files: save, load (a save picked at the main menu is played from the lobby), delete.
+/*
+ * Stand-in game's input lines for the host game's save files: save, load (a save picked at the main
+ * menu is played from the lobby), delete.
+ */
 using System;
 using System.IO;
 

@@ -1,4 +1,6 @@
-// Stand-in for the host game's SemiFunc helpers: level, role, input and currency queries.
+/*
+ * Stand-in for the host game's SemiFunc helpers: level, role, input and currency queries.
+ */
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;

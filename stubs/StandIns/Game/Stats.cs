@@ -1,4 +1,6 @@
-// Stand-in for the host game's StatsManager: team currency ($K), upgrades and the .es3 save files.
+/*
+ * Stand-in for the host game's StatsManager: team currency ($K), upgrades and the .es3 save files.
+ */
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,7 @@
-// Stand-in for the host game's HUD and text UI: SemiUI panels, HUD canvas, chat and the debug console.
+/*
+ * Stand-in for the host game's HUD and text UI: SemiUI panels, HUD canvas, chat and the debug
+ * console.
+ */
 using System;
 using System.Collections.Generic;
 using DebugCommandHandler;

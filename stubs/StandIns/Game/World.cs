@@ -1,4 +1,7 @@
-// Stand-in for the host game's world: persistent managers, Resources donors and the objects of each level.
+/*
+ * Stand-in for the host game's world: persistent managers, Resources donors and the objects of each
+ * level.
+ */
 using Photon.Pun;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,7 @@
-// Stand-in for HarmonyX's UnpatchSelf extension (Lib.Harmony 2.4.3 lacks it): removes every patch made under this Harmony's id.
+/*
+ * Stand-in for HarmonyX's UnpatchSelf extension (Lib.Harmony 2.4.3 lacks it): removes every patch
+ * made under this Harmony's id.
+ */
 namespace HarmonyLib
 {
     public static class UnpatchSelfExtension

@@ -1,4 +1,7 @@
-// Stand-in for MenuLib (MenuLib, MenuLib.Structs): menu builders for the game's menus, control factories and the confirmation popup.
+/*
+ * Stand-in for MenuLib (MenuLib, MenuLib.Structs): menu builders for the game's menus, control
+ * factories and the confirmation popup.
+ */
 using System;
 using System.Collections.Generic;
 using MenuLib.MonoBehaviors;

@@ -1,4 +1,7 @@
-// Stand-in for MenuLib's controls and popup pages (MenuLib.MonoBehaviors): GameObjects with a label that can be pressed or set.
+/*
+ * Stand-in for MenuLib's controls and popup pages (MenuLib.MonoBehaviors): GameObjects with a label
+ * that can be pressed or set.
+ */
 using System;
 using System.Globalization;
 using MenuLib.Structs;

@@ -1,4 +1,7 @@
-// Stand-in for Photon PUN (Photon.Pun): room state, events, network views and RPCs for one local client; outgoing messages are printed.
+/*
+ * Stand-in for Photon PUN (Photon.Pun): room state, events, network views and RPCs for one local
+ * client; outgoing messages are printed.
+ */
 using System;
 using System.Collections.Generic;
 using System.Linq;

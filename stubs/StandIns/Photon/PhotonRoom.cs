@@ -1,4 +1,7 @@
-// Stand-in for the Photon server side: opens a room as master or guest, lets players join and delivers incoming events (JSON payloads).
+/*
+ * Stand-in for the Photon server side: opens a room as master or guest, lets players join and
+ * delivers incoming events (JSON payloads).
+ */
 using System;
 using System.Linq;
 using Newtonsoft.Json;

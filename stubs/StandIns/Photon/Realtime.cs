@@ -1,4 +1,7 @@
-// Stand-in for Photon Realtime (Photon.Realtime): players, the room, event options and the networking client.
+/*
+ * Stand-in for Photon Realtime (Photon.Realtime): players, the room, event options and the
+ * networking client.
+ */
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;

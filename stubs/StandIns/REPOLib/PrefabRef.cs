@@ -1,4 +1,6 @@
-// Stand-in for REPOLib's prefab reference: names a prefab registered in Resources.
+/*
+ * Stand-in for REPOLib's prefab reference: names a prefab registered in Resources.
+ */
 using UnityEngine;
 
 public sealed class PrefabRef

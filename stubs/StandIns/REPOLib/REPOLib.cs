@@ -1,4 +1,7 @@
-// Stand-in for REPOLib: registers network prefabs, shop items and chat commands, and spawns registered prefabs.
+/*
+ * Stand-in for REPOLib: registers network prefabs, shop items and chat commands, and spawns
+ * registered prefabs.
+ */
 using System.Collections.Generic;
 using DebugCommandHandler;
 using Photon.Pun;

@@ -1,4 +1,6 @@
-// Stand-in for TextMesh Pro (namespace TMPro): text components, font asset, layout estimate.
+/*
+ * Stand-in for TextMesh Pro (namespace TMPro): text components, font asset, layout estimate.
+ */
 using System;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine): objects, game objects, components and their life cycle.
-// Plain managed code, no rendering; driven by StandIns.Engine's frame loop.
+/*
+ * Stand-in for the Unity engine (UnityEngine): objects, game objects, components and their life
+ * cycle. Plain managed code, no rendering; driven by StandIns.Engine's frame loop.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;

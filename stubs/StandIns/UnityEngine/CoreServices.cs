@@ -1,4 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine): time, input, application, resources, scenes, system info.
+/*
+ * Stand-in for the Unity engine (UnityEngine): time, key input, the application, Resources, screen
+ * capture, system info and scene loading.
+ */
 using System;
 using System.Collections.Generic;
 using System.Linq;

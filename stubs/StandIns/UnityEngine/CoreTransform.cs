@@ -1,4 +1,6 @@
-// Stand-in for the Unity engine (UnityEngine): Transform hierarchy and RectTransform.
+/*
+ * Stand-in for the Unity engine (UnityEngine): Transform hierarchy and RectTransform.
+ */
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

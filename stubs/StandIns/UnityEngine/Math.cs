@@ -1,4 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine): vectors, quaternions, colours, Mathf, Bounds, Rect, Random, LayerMask.
+/*
+ * Stand-in for the Unity engine (UnityEngine): vectors, quaternions, colours, Mathf, Bounds, Rect,
+ * Random, LayerMask.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,9 @@
-// Stand-in for the Unity engine (UnityEngine): renderers, meshes, materials, textures, lights, cameras, colliders, physics.
-// No graphics device and no physics scene: state is kept and computed, nothing is drawn or simulated.
+/*
+ * Stand-in for the Unity engine (UnityEngine): renderers, meshes, materials, textures, lights,
+ * cameras, colliders and physics. There is no graphics device and no physics scene: state is kept
+ * and computed, nothing is drawn or simulated, images are neither decoded nor encoded, and every
+ * physics cast misses.
+ */
 using System;
 using System.Collections.Generic;
 using System.Linq;

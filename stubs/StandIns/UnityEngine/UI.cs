@@ -1,4 +1,7 @@
-// Stand-in for the Unity engine's UI module (UnityEngine.UI) and its event delegates (UnityEngine.Events).
+/*
+ * Stand-in for the Unity engine's UI module (UnityEngine.UI) and its event delegates
+ * (UnityEngine.Events).
+ */
 namespace UnityEngine.UI
 {
     public class Graphic : Behaviour
