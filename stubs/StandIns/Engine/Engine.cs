@@ -23,11 +23,9 @@ namespace StandIns
         private static float _fixedAccumulator;
 
         public static string SceneName { get; private set; } = "Boot";
-        public static int FrameCount { get; private set; }
         public static float GameTime { get; private set; }
         public static float RealTime { get; private set; }
-        public static float DeltaTime { get; private set; } = FrameTime;
-        public static float TimeScale = 1f;
+        public static float DeltaTime => FrameTime;
         public static bool InFixedStep { get; private set; }
 
         internal static void Register(GameObject go) => Objects.Add(go);
@@ -44,8 +42,6 @@ namespace StandIns
 
         public static void Step()
         {
-            FrameCount++;
-            DeltaTime = FrameTime * TimeScale;
             GameTime += DeltaTime;
             RealTime += FrameTime;
             UpdateKeys();
