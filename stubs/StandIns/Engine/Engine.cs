@@ -25,7 +25,6 @@ namespace StandIns
         public static string SceneName { get; private set; } = "Boot";
         public static float GameTime { get; private set; }
         public static float RealTime { get; private set; }
-        public static float DeltaTime => FrameTime;
         public static bool InFixedStep { get; private set; }
 
         internal static void Register(GameObject go) => Objects.Add(go);
@@ -42,14 +41,14 @@ namespace StandIns
 
         public static void Step()
         {
-            GameTime += DeltaTime;
+            GameTime += FrameTime;
             RealTime += FrameTime;
             UpdateKeys();
 
             // Behaviours added during this frame are not started yet, so one list serves the whole frame.
             List<MonoBehaviour> behaviours = Behaviours();
             foreach (MonoBehaviour mb in behaviours) if (!mb.started && Runs(mb)) Lifecycle.StartBehaviour(mb);
-            _fixedAccumulator += DeltaTime;
+            _fixedAccumulator += FrameTime;
             while (_fixedAccumulator >= FixedStep)
             {
                 _fixedAccumulator -= FixedStep;

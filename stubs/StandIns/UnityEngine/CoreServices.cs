@@ -13,7 +13,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float deltaTime => Engine.InFixedStep ? Engine.FixedStep : Engine.DeltaTime;
+        public static float deltaTime => Engine.InFixedStep ? Engine.FixedStep : Engine.FrameTime;
         public static float time => Engine.GameTime;
         public static float unscaledTime => Engine.RealTime;
         public static float unscaledDeltaTime => Engine.FrameTime;
