@@ -735,6 +735,13 @@ internal sealed class AvatarAnatomy
     public void Cleanup()
     {
         RestoreGrabberLight();
+        if (_wasLeftArmDisabled && _avatar != null && _avatar.flashlightController != null)
+            _avatar.flashlightController.hideFlashlight = _savedHideFlashlight;
+        _wasLeftArmDisabled = false;
+        foreach (MeshRenderer mr in _limbRenderers)
+            if (mr != null) mr.enabled = true;
+        foreach (MeshRenderer mr in _headRenderers)
+            if (mr != null) mr.enabled = true;
         foreach (var pair in _hiddenCosmeticRenderers)
             if (pair.Key != null) pair.Key.enabled = true;
         _hiddenCosmeticRenderers.Clear();

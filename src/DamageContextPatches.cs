@@ -47,8 +47,10 @@ namespace RustyBots
     [HarmonyPatch(typeof(HurtCollider), "PlayerHurt")]
     internal static class HurtColliderPlayerHurtPatch
     {
-        private static void Prefix(HurtCollider __instance, PlayerAvatar _player)
+        private static void Prefix(HurtCollider __instance, PlayerAvatar _player, out bool __state)
         {
+            // __state keeps the enemy flag an enclosing patch (the Spinny bracket) had set.
+            __state = DamageContextTracker.IsEnemyHit;
             // Only hurts aimed at the local player are recorded.
             if (!_player || !_player.isLocal) return;
 
@@ -64,17 +66,19 @@ namespace RustyBots
             DamageContextTracker.IsPhysicsFromOtherPlayer =
                 __instance.playerCausingHurt != null && __instance.playerCausingHurt != _player;
 
-            // Enemies populate enemyHost; physgrab weapons leave it null.
-            DamageContextTracker.IsEnemyHit = __instance.enemyHost != null;
+            // Enemies populate enemyHost; physgrab weapons leave it null, and so keep the flag
+            // a Spinny's Update set.
+            DamageContextTracker.IsEnemyHit = __instance.enemyHost != null || __state;
         }
 
         /// <summary>
         /// Runs after PlayerHurt even when it throws, so the context of one hit never carries over
-        /// into the next.
+        /// into the next; only the enemy flag an enclosing patch had set is put back.
         /// </summary>
-        private static void Finalizer()
+        private static void Finalizer(bool __state)
         {
             DamageContextTracker.ClearHit();
+            DamageContextTracker.IsEnemyHit = __state;
         }
     }
 

@@ -301,13 +301,14 @@ namespace RustyBots
                 built++;
             }
 
-            // The stump is added even when no mesh was copied; the result reports only whether at
-            // least one mesh was built.
+            // The stump is added only when a mesh was copied, so a failed attempt leaves the root
+            // empty for the next attempt and for the fallback.
+            if (built == 0) return false;
             ModVisuals.AttachModel("neck_stump", visualRoot, false, 4.5f, out GameObject stump);
             stump.transform.localPosition = new Vector3(0f, -0.04f, 0f);
             stump.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             stump.transform.localScale = Vector3.one * 0.95f;
-            return built > 0;
+            return true;
         }
 
         private Color ResolveOwnerColor(PlayerAvatar donor)

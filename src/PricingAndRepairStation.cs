@@ -115,6 +115,9 @@ internal static class ShopRepairStationBay
                 && (_currentPose is null || !_currentPose.SequenceEqual(p)))
             {
                 BuildStationInstance(new Vector3(p[1], p[2], p[3]), Quaternion.Euler(0, p[4], 0));
+                // The received pose is kept as sent, since a yaw read back from the rotation may
+                // differ from it in the last bits.
+                _currentPose = p;
             }
         }
 

@@ -71,9 +71,9 @@ namespace RustyBots
 
         internal static string Read(string sidecar, string revision)
         {
-            // Once the .revisions folder exists, the sidecar is never read; a null revision then
-            // yields null.
-            string path = Directory.Exists(sidecar + ".revisions") ? revision : sidecar;
+            // Once the .revisions folder exists, the sidecar is read only for a null revision (no
+            // game save), which is where Save then writes.
+            string path = revision != null && Directory.Exists(sidecar + ".revisions") ? revision : sidecar;
             return path != null && File.Exists(path) ? File.ReadAllText(path) : null;
         }
 

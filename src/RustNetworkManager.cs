@@ -569,16 +569,15 @@ namespace RustyBots
         {
             if (!SemiFunc.IsMasterClientOrSingleplayer()) { return; }
             // Runs in single player too, so explicit broadcasts also reset the passive throttle
-            // and dirty flag.
-            _passiveCorrosionSyncTimer = 1f;
-            _syncDirty = false;
+            // and dirty flag; a reply to one actor leaves them, as the others still need the state.
+            if (targetActorNumber <= 0) { _passiveCorrosionSyncTimer = 1f; _syncDirty = false; }
             if (!SemiFunc.IsMultiplayer() || !PhotonNetwork.InRoom) { return; }
             // Snapshots sent over the network always include rules and the station pose, unlike
             // sidecar saves.
             string payload = SerializeStatesToJson(true);
-            // Recording what was sent stops TickHostSimulation from resending until the config
-            // changes again.
-            _publishedRules=ReadRules();
+            // Recording what was sent to everyone stops TickHostSimulation from resending until
+            // the config changes again.
+            if (targetActorNumber <= 0) { _publishedRules=ReadRules(); }
             // An actor number of 0 or less means everyone; a positive one sends to that actor
             // only, as in a reply to req_sync.
             var opts = targetActorNumber <= 0 ? new RaiseEventOptions { Receivers = ReceiverGroup.All } : new RaiseEventOptions { TargetActors = new[] { targetActorNumber } };

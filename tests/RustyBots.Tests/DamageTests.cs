@@ -35,6 +35,10 @@ namespace RustyBots.Tests
                 c.PhysicsHitSeverChance.Value = 1f;
                 Assert.Contains("Semibot's Left Arm detached (physics strike)", Run("frames 190", "hurt 10 player"));
                 Assert.Contains("Semibot's Right Leg detached (heavy fall (15.0m))", Run("frames 190", "hurt 10 fall 15"));
+                // A spinning enemy's hurt collider with no enemy host still hits as an enemy.
+                Run("level menu", "level run");
+                UnityEngine.Object.FindObjectOfType<EnemySpinny>().GetComponent<HurtCollider>().enemyHost = null;
+                Assert.Contains("Semibot's Right Arm detached (attack)", Run("frames 190", "hurt 10 enemy"));
             }
             finally
             {

@@ -76,6 +76,8 @@ namespace RustyBots.Tests
                 o = GameSession.Run(Req("req_sync"));
                 Assert.Contains("[photon] -> [2] 181 ", o);
                 Assert.DoesNotContain("-> All 181", o);
+                // A reply to one guest does not hold back the next snapshot to all.
+                Assert.Contains("-> All 181", GameSession.Run("frames 30", Req("req_sync"), "frames 40"));
                 cfg.MonsterSeverChance.Value = 1f;
                 Assert.DoesNotContain("detached", GameSession.Run(Req("dmg", Me, "50", "0", "0", "1", "0.3", "0.9", "0")));
                 Assert.Contains("Alice's Right Arm detached (attack)", GameSession.Run(Req("dmg", Alice, "50", "0", "0", "1", "0.3", "0.9", "0")));
@@ -113,7 +115,8 @@ namespace RustyBots.Tests
                 Assert.True(GameDirector.instance.CameraImpact.strength > 0f);
 
                 int levels = RunManager.instance.levelsCompleted;
-                o = GameSession.Run("level menu", "level shop", Snapshot("false", "0.8", $",\"ShopStationPose\":[{levels},3.0,0.0,5.0,90.0]"), "goto 3 0 4", "frames 3", "hud", "key E");
+                o = GameSession.Run("level menu", "level shop", Snapshot("false", "0.8", $",\"ShopStationPose\":[{levels},3.0,0.0,5.0,33.3]"), "goto 3 0 4", "frames 3", "hud", "key E");
+                Assert.Equal(1, Count(o, "Spawned Semibot Repair Station Bay"));
                 Assert.Contains("[photon] -> MasterClient 182 [\"req_sync\"]", o);
                 Assert.Contains($"Semibot Repair Station — ${RustMechanics.RepairStationCostK(levels, 7, 3)}K", o);
                 Assert.Contains("[photon] -> MasterClient 182 [\"shop_repair\"]", o);

@@ -123,9 +123,13 @@ namespace RustyBots.Tests
             Assert.StartsWith("on ", Mesh(o, "mesh_arm_l"));
             Assert.Contains("[avatar] flashlight on", o);
 
-            o = Run("/rb rust 80 leftleg", "frames 2", "level menu", "avatar");
+            o = Run("/rb rust 80 leftleg", "/rb sever leftarm", "/rb sever head", "frames 2", "level menu", "avatar");
             Assert.Equal("on inactive (0.88, 0.58, 0.14) Player Body", Mesh(o, "mesh_leg_l"));
             Assert.DoesNotContain("_RustSlot_", o);
+            // Leaving the level also shows the lost limb and head again and lets the flashlight go.
+            Assert.StartsWith("on ", Mesh(o, "mesh_arm_l"));
+            Assert.StartsWith("on ", Mesh(o, "mesh_head_top"));
+            Assert.Contains("[avatar] flashlight off\n", o.Replace("\r", ""));
 
             Run("level run", "/rb sever leftleg", "frames 2", "key Space", "frames 3");
             Assert.True(Avatar().transform.position.y > 0.01f);
