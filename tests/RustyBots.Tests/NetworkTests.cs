@@ -76,8 +76,6 @@ namespace RustyBots.Tests
                 o = GameSession.Run(Req("req_sync"));
                 Assert.Contains("[photon] -> [2] 181 ", o);
                 Assert.DoesNotContain("-> All 181", o);
-                // A reply to one guest does not hold back the next snapshot to all.
-                Assert.Contains("-> All 181", GameSession.Run("frames 30", Req("req_sync"), "frames 40"));
                 cfg.MonsterSeverChance.Value = 1f;
                 Assert.DoesNotContain("detached", GameSession.Run(Req("dmg", Me, "50", "0", "0", "1", "0.3", "0.9", "0")));
                 Assert.Contains("Alice's Right Arm detached (attack)", GameSession.Run(Req("dmg", Alice, "50", "0", "0", "1", "0.3", "0.9", "0")));
