@@ -83,10 +83,10 @@ internal static class RustyMenu
 		{
 			// Unity's bool conversion is false for destroyed objects. Dropping such entries first
 			// means they neither count as open nor throw when menuPage is read.
-			_ownedPages.RemoveWhere((REPOPopupPage p) => !(bool)p || !p.menuPage);
-			foreach (REPOPopupPage item in _ownedPages)
+			_ownedPages.RemoveWhere((REPOPopupPage p) => !p || !p.menuPage);
+			foreach (REPOPopupPage page in _ownedPages)
 			{
-				if (item.menuPage.currentPageState != MenuPage.PageState.Closed && item.menuPage.currentPageState != MenuPage.PageState.Closing)
+				if (page.menuPage.currentPageState != MenuPage.PageState.Closed && page.menuPage.currentPageState != MenuPage.PageState.Closing)
 					return true;
 			}
 			return false;
@@ -101,9 +101,9 @@ internal static class RustyMenu
 	{
 		if (!mp)
 			return false;
-		foreach (REPOPopupPage item in _ownedPages)
+		foreach (REPOPopupPage page in _ownedPages)
 		{
-			if ((bool)item && item.menuPage == mp)
+			if (page && page.menuPage == mp)
 				return true;
 		}
 		return false;
@@ -160,7 +160,7 @@ internal static class RustyMenu
 			// The current game page is captured only when none of our pages is open, and only if
 			// it is not ours and not already closing. Otherwise the page recorded earlier is kept.
 			MenuPage currentMenuPage = MenuManager.instance ? MenuManager.instance.currentMenuPage : null;
-			_underlyingVanillaPage = (((bool)currentMenuPage && !IsOwnedMenuPage(currentMenuPage) && currentMenuPage.currentPageState != MenuPage.PageState.Closed && currentMenuPage.currentPageState != MenuPage.PageState.Closing) ? currentMenuPage : null);
+			_underlyingVanillaPage = currentMenuPage && !IsOwnedMenuPage(currentMenuPage) && currentMenuPage.currentPageState != MenuPage.PageState.Closed && currentMenuPage.currentPageState != MenuPage.PageState.Closing ? currentMenuPage : null;
 		}
 		// The old pair is destroyed at once rather than closed with animation, so the new pair
 		// never overlaps it.
@@ -178,52 +178,52 @@ internal static class RustyMenu
 	{
 		// The pair fields are merged into a snapshot of the set before the set is cleared, so
 		// every page is destroyed even if one was never added to the set.
-		List<REPOPopupPage> list = _ownedPages.ToList();
-		if ((bool)_leftPage && !list.Contains(_leftPage))
-			list.Add(_leftPage);
-		if ((bool)_rightPage && !list.Contains(_rightPage))
-			list.Add(_rightPage);
+		List<REPOPopupPage> pages = _ownedPages.ToList();
+		if (_leftPage && !pages.Contains(_leftPage))
+			pages.Add(_leftPage);
+		if (_rightPage && !pages.Contains(_rightPage))
+			pages.Add(_rightPage);
 		_ownedPages.Clear();
 		_leftPage = null;
 		_rightPage = null;
-		MenuManager instance = MenuManager.instance;
-		foreach (REPOPopupPage item in list)
+		MenuManager manager = MenuManager.instance;
+		foreach (REPOPopupPage page in pages)
 		{
-			if (!item)
+			if (!page)
 				continue;
-			if ((bool)item.menuPage)
+			if (page.menuPage)
 			{
 				// Links to neighbouring pages and the manager's references are cleared before
 				// destruction, so no list or page keeps pointing at a destroyed object.
-				item.menuPage.pageUnderThisPage = null;
-				item.menuPage.parentPage = null;
-				if ((bool)instance)
+				page.menuPage.pageUnderThisPage = null;
+				page.menuPage.parentPage = null;
+				if (manager)
 				{
-					instance.allPages.Remove(item.menuPage);
-					instance.addedPagesOnTop.Remove(item.menuPage);
-					instance.inactivePages.Remove(item.menuPage);
-					if (instance.currentMenuPage == item.menuPage)
-						instance.currentMenuPage = null;
+					manager.allPages.Remove(page.menuPage);
+					manager.addedPagesOnTop.Remove(page.menuPage);
+					manager.inactivePages.Remove(page.menuPage);
+					if (manager.currentMenuPage == page.menuPage)
+						manager.currentMenuPage = null;
 				}
 			}
 			// Destroy only takes effect at the end of the frame. Deactivating first hides the page
 			// immediately.
-			item.gameObject.SetActive(false);
-			UnityEngine.Object.Destroy(item.gameObject);
+			page.gameObject.SetActive(false);
+			UnityEngine.Object.Destroy(page.gameObject);
 		}
-		if ((bool)instance)
+		if (manager)
 		{
 			// If the recorded game page still exists it becomes current again. Otherwise the
 			// record is forgotten and the manager is left with no current page.
-			if ((bool)_underlyingVanillaPage && (bool)_underlyingVanillaPage.gameObject)
+			if (_underlyingVanillaPage && _underlyingVanillaPage.gameObject)
 			{
-				instance.currentMenuPage = _underlyingVanillaPage;
-				instance.currentMenuPageIndex = _underlyingVanillaPage.menuPageIndex;
+				manager.currentMenuPage = _underlyingVanillaPage;
+				manager.currentMenuPageIndex = _underlyingVanillaPage.menuPageIndex;
 			}
 			else
 			{
 				_underlyingVanillaPage = null;
-				instance.currentMenuPage = null;
+				manager.currentMenuPage = null;
 			}
 		}
 	}
@@ -239,13 +239,13 @@ internal static class RustyMenu
 	/// </summary>
 	private static void CloseAll(REPOPopupPage extraPage)
 	{
-		List<REPOPopupPage> list = _ownedPages.ToList();
-		if ((bool)_leftPage && !list.Contains(_leftPage))
-			list.Add(_leftPage);
-		if ((bool)_rightPage && !list.Contains(_rightPage))
-			list.Add(_rightPage);
-		if ((bool)extraPage && !list.Contains(extraPage))
-			list.Add(extraPage);
+		List<REPOPopupPage> pages = _ownedPages.ToList();
+		if (_leftPage && !pages.Contains(_leftPage))
+			pages.Add(_leftPage);
+		if (_rightPage && !pages.Contains(_rightPage))
+			pages.Add(_rightPage);
+		if (extraPage && !pages.Contains(extraPage))
+			pages.Add(extraPage);
 		// A local copy is kept because the field is cleared below, before any page closes.
 		MenuPage underlyingVanillaPage = _underlyingVanillaPage;
 		// All tracking state is reset before pages close, so IsOpen and the view fields already
@@ -256,47 +256,47 @@ internal static class RustyMenu
 		_underlyingVanillaPage = null;
 		_activeView = ActiveView.None;
 		_openedFromHub = false;
-		MenuManager instance = MenuManager.instance;
-		foreach (REPOPopupPage item in list)
+		MenuManager manager = MenuManager.instance;
+		foreach (REPOPopupPage page in pages)
 		{
-			if ((bool)item)
+			if (page)
 			{
-				if ((bool)item.menuPage)
+				if (page.menuPage)
 				{
-					item.menuPage.pageUnderThisPage = null;
-					item.menuPage.parentPage = null;
-					if ((bool)instance)
+					page.menuPage.pageUnderThisPage = null;
+					page.menuPage.parentPage = null;
+					if (manager)
 					{
 						// Pages are taken out only of the inactive and added-on-top lists and then
 						// closed with ClosePage, so they close through the normal path. Pages
 						// without a menuPage are destroyed directly.
-						instance.inactivePages.Remove(item.menuPage);
-						instance.addedPagesOnTop.Remove(item.menuPage);
-						if (instance.currentMenuPage == item.menuPage)
-							instance.currentMenuPage = null;
+						manager.inactivePages.Remove(page.menuPage);
+						manager.addedPagesOnTop.Remove(page.menuPage);
+						if (manager.currentMenuPage == page.menuPage)
+							manager.currentMenuPage = null;
 					}
-					item.ClosePage(false);
+					page.ClosePage(false);
 				}
 				else
 				{
-					UnityEngine.Object.Destroy(item.gameObject);
+					UnityEngine.Object.Destroy(page.gameObject);
 				}
 			}
 		}
-		if (!instance)
+		if (!manager)
 			return;
 		// A game page that is still open is taken out of the inactive list and made current with
 		// PageSetCurrent, so it takes input again. Otherwise the current page is cleared and any
 		// added pages are closed, which leaves no menu showing.
-		if ((bool)underlyingVanillaPage && (bool)underlyingVanillaPage.gameObject && underlyingVanillaPage.currentPageState != MenuPage.PageState.Closed && underlyingVanillaPage.currentPageState != MenuPage.PageState.Closing)
+		if (underlyingVanillaPage && underlyingVanillaPage.gameObject && underlyingVanillaPage.currentPageState != MenuPage.PageState.Closed && underlyingVanillaPage.currentPageState != MenuPage.PageState.Closing)
 		{
-			instance.inactivePages.Remove(underlyingVanillaPage);
-			instance.PageSetCurrent(underlyingVanillaPage.menuPageIndex, underlyingVanillaPage);
+			manager.inactivePages.Remove(underlyingVanillaPage);
+			manager.PageSetCurrent(underlyingVanillaPage.menuPageIndex, underlyingVanillaPage);
 		}
 		else
 		{
-			instance.currentMenuPage = null;
-			instance.PageCloseAllAddedOnTop();
+			manager.currentMenuPage = null;
+			manager.PageCloseAllAddedOnTop();
 		}
 	}
 
@@ -305,8 +305,7 @@ internal static class RustyMenu
 	/// </summary>
 	private static void AddEntryButton(Transform parent, Action onClick)
 	{
-		REPOButton val = MenuAPI.CreateREPOButton("RustyBots", onClick, parent);
-		PlaceUnderColumn(parent, val.rectTransform);
+		PlaceUnderColumn(parent, MenuAPI.CreateREPOButton(MenuButtonLabel, onClick, parent).rectTransform);
 	}
 
 	/// <summary>
@@ -318,45 +317,45 @@ internal static class RustyMenu
 	{
 		// Collects the parent-local positions of every MenuButton except ours and any button
 		// inside it.
-		List<Vector2> list = (from b in parent.GetComponentsInChildren<MenuButton>()
+		List<Vector2> positions = (from b in parent.GetComponentsInChildren<MenuButton>()
 			select (RectTransform)b.transform into r
-			where (UnityEngine.Object)r != (UnityEngine.Object)ours && !r.IsChildOf((Transform)ours)
+			where r != ours && !r.IsChildOf(ours)
 			select (Vector2)parent.InverseTransformPoint(r.position)).ToList();
 		// With no other buttons there is no column to match, so the created position is kept.
-		if (list.Count == 0)
+		if (positions.Count == 0)
 			return;
 		// x positions are bucketed into bins 10 units wide, and the mean x of the fullest bin is
 		// taken as the column. For example, buttons at x = 100, 102, 99 and 300 fall into bins 10,
 		// 10, 10 and 30, giving a column at about 100.33.
-		float columnX = (from g in list.GroupBy((Vector2 p) => Mathf.Round(p.x / 10f))
+		float columnX = (from g in positions.GroupBy((Vector2 p) => Mathf.Round(p.x / 10f))
 			orderby g.Count() descending
 			select g).First().Average((Vector2 p) => p.x);
 		// Only buttons within 15 units of the column are kept, ordered by rising local y, so the
 		// first entry is the lowest.
-		List<Vector2> first = (from p in list
+		List<Vector2> column = (from p in positions
 			where Mathf.Abs(p.x - columnX) < 15f
 			orderby p.y
 			select p).ToList();
 		// The gaps between neighbouring buttons are taken, gaps of 1 or less are dropped as
 		// overlapping, and the smallest remaining gap is the row spacing. For example, y = 0, 30,
 		// 60, 100 gives gaps 30, 30, 40, so the spacing is 30. A lone button falls back to 30.
-		List<float> list2 = (from g in first.Zip(first.Skip(1), (Vector2 a, Vector2 b) => b.y - a.y)
+		List<float> gaps = (from g in column.Zip(column.Skip(1), (Vector2 a, Vector2 b) => b.y - a.y)
 			where g > 1f
 			orderby g
 			select g).ToList();
-		float num = ((list2.Count > 0) ? list2[0] : 30f);
+		float rowGap = gaps.Count > 0 ? gaps[0] : 30f;
 		// The leftmost x in the column is used, so our button lines up with the column's edge
 		// instead of its average.
-		float x = first.Min((Vector2 p) => p.x);
-		ours.position = parent.TransformPoint(new Vector2(x, first[0].y - num));
-		Canvas val = parent.GetComponentInParent<Canvas>()?.rootCanvas;
-		if ((bool)val)
+		float x = column.Min((Vector2 p) => p.x);
+		ours.position = parent.TransformPoint(new Vector2(x, column[0].y - rowGap));
+		Canvas rootCanvas = parent.GetComponentInParent<Canvas>()?.rootCanvas;
+		if (rootCanvas)
 		{
-			RectTransform val2 = (RectTransform)val.transform;
+			RectTransform canvasRect = (RectTransform)rootCanvas.transform;
 			// The button's centre minus half its height, in canvas space, is compared with the
 			// canvas bottom. If it falls below, the button is placed above the topmost button.
-			if (val2.InverseTransformPoint(ours.position).y - ours.rect.height * 0.5f < val2.rect.yMin)
-				ours.position = parent.TransformPoint(new Vector2(x, first[first.Count - 1].y + num));
+			if (canvasRect.InverseTransformPoint(ours.position).y - ours.rect.height * 0.5f < canvasRect.rect.yMin)
+				ours.position = parent.TransformPoint(new Vector2(x, column[column.Count - 1].y + rowGap));
 		}
 	}
 
@@ -374,7 +373,7 @@ internal static class RustyMenu
 		RustNetworkManager net = Plugin.Instance.Network;
 		// Counts as in game only outside menu and lobby levels and after the level has finished
 		// generating.
-		bool inGame = !SemiFunc.MenuLevel() && !SemiFunc.RunIsLobbyMenu() && (bool)LevelGenerator.Instance && LevelGenerator.Instance.Generated;
+		bool inGame = !SemiFunc.MenuLevel() && !SemiFunc.RunIsLobbyMenu() && LevelGenerator.Instance && LevelGenerator.Instance.Generated;
 		// The practice lab tag wins over everything else. Then comes a Photon room with its player
 		// count, then a solo run, and the main menu otherwise.
 		string room = (RustyTestLab.IsActive
@@ -455,9 +454,9 @@ internal static class RustyMenu
 		right.maskPadding = new Padding(0f, 178f, 0f, 14f);
 		right.AddElement(delegate(Transform p)
 		{
-			REPOAvatarPreview val = MenuAPI.CreateREPOAvatarPreview(p, new Vector2(458f, 116f), true, new Color(0.04f, 0.05f, 0.07f, 0.88f));
-			val.previewSize = new Vector2(180f, 220f);
-			((Transform)val.rectTransform).localScale = new Vector3(0.6f, 0.6f, 1f);
+			REPOAvatarPreview preview = MenuAPI.CreateREPOAvatarPreview(p, new Vector2(458f, 116f), true, new Color(0.04f, 0.05f, 0.07f, 0.88f));
+			preview.previewSize = new Vector2(180f, 220f);
+			preview.rectTransform.localScale = new Vector3(0.6f, 0.6f, 1f);
 		});
 		PopulateSemibotStatusScroll(right, inGame, cfg, net);
 		OpenPair(page, right);
@@ -470,49 +469,48 @@ internal static class RustyMenu
 	/// </summary>
 	private static void PopulateSemibotStatusScroll(REPOPopupPage page, bool inGame, RustConfig cfg, RustNetworkManager net)
 	{
-		PlayerAvatar playerAvatarLocal = SemiFunc.PlayerAvatarLocal();
-		if (inGame && (bool)playerAvatarLocal && !string.IsNullOrEmpty(playerAvatarLocal.steamID))
+		PlayerAvatar localAvatar = SemiFunc.PlayerAvatarLocal();
+		if (inGame && localAvatar && !string.IsNullOrEmpty(localAvatar.steamID))
 		{
 			// Rust state is looked up by Steam ID, which is why an empty ID skips the diagnostics.
-			RustState trackedState = net.GetOrCreateState(playerAvatarLocal.steamID);
-			AddSectionHeader(page, playerAvatarLocal.playerName + " · Body Diagnostics");
-			Part[] all = PartInfo.All;
-			foreach (Part part in all)
+			RustState trackedState = net.GetOrCreateState(localAvatar.steamID);
+			AddSectionHeader(page, localAvatar.playerName + " · Body Diagnostics");
+			foreach (Part part in PartInfo.All)
 			{
-				string text;
+				string status;
 				if (trackedState.Detached(part))
 				{
-					text = "<color=#FF4433><b>SEVERED</b></color>";
+					status = "<color=#FF4433><b>SEVERED</b></color>";
 				}
 				else
 				{
-					float num = trackedState.Rust(part);
+					float rust = trackedState.Rust(part);
 					// Rust colour bands: 65 and above is orange, 25 up to 65 is yellow, and below
 					// 25 is green. For example, 30 rust shows yellow.
-					string text2 = ((num >= 65f) ? "#FF6A22" : ((!(num >= 25f)) ? "#7CF09A" : "#FFCC44"));
-					float num2 = trackedState.PartCleaner(part);
+					string rustColor = rust >= 65f ? "#FF6A22" : rust >= 25f ? "#FFCC44" : "#7CF09A";
+					float coat = trackedState.PartCleaner(part);
 					// The coat note appears only above 0.1, so tiny leftovers are not shown as "+0
 					// coat".
-					string text3 = ((num2 > 0.1f) ? ("  <color=#66F2FF>(+" + num2.ToString("0") + " coat)</color>") : "");
-					text = "<color=" + text2 + "><b>" + num.ToString("0") + "% rust</b></color>" + text3;
+					string coatNote = coat > 0.1f ? "  <color=#66F2FF>(+" + coat.ToString("0") + " coat)</color>" : "";
+					status = "<color=" + rustColor + "><b>" + rust.ToString("0") + "% rust</b></color>" + coatNote;
 				}
-				AddWrappedLabel(page, "<color=#9AA6B2>" + PartInfo.DisplayName(part) + ":</color>  " + text, 13.5f, 1f, 1f);
+				AddWrappedLabel(page, "<color=#9AA6B2>" + PartInfo.DisplayName(part) + ":</color>  " + status, 13.5f, 1f, 1f);
 			}
 			// These multipliers use the synced penalty caps and are shown as percentages. For
 			// example, 0.8 shows as 80%.
-			float num3 = RustMechanics.LegSpeedMultiplier(trackedState, net.LegPenalty);
-			float num4 = RustMechanics.ArmGrabMultiplier(trackedState, net.ArmPenalty);
+			float moveSpeed = RustMechanics.LegSpeedMultiplier(trackedState, net.LegPenalty);
+			float grabStrength = RustMechanics.ArmGrabMultiplier(trackedState, net.ArmPenalty);
 			AddWrappedLabel(page, "<color=#66F2FF>Whole-Body Coat: " + trackedState.WholeBodyCleaner.ToString("0") + "</color>\n" +
-				"<color=#D0D7DE>Move Speed: " + num3.ToString("P0") + "   ·   Grab Strength: " + num4.ToString("P0") + "</color>", 13f, 6f, 4f);
+				"<color=#D0D7DE>Move Speed: " + moveSpeed.ToString("P0") + "   ·   Grab Strength: " + grabStrength.ToString("P0") + "</color>", 13f, 6f, 4f);
 
 			// The squad list is shown only in a Photon room. It skips the local player and any
 			// avatar without a Steam ID.
-			if (PhotonNetwork.InRoom && (bool)GameDirector.instance)
+			if (PhotonNetwork.InRoom && GameDirector.instance)
 			{
 				AddSectionHeader(page, "Squad Overview");
 				foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
 				{
-					if ((bool)player && player != playerAvatarLocal && !string.IsNullOrEmpty(player.steamID))
+					if (player && player != localAvatar && !string.IsNullOrEmpty(player.steamID))
 						AddWrappedLabel(page, RustyTestPanel.FormatAvatarState(player, player.playerName), 12.5f, 2f, 2f);
 				}
 			}
@@ -607,7 +605,7 @@ internal static class RustyMenu
 		int maxK = RustMechanics.RepairStationCostK(4, cfg.RepairStationBaseCostK.Value, cfg.RepairStationPerLevelCostK.Value);
 		// Minutes to reach 100 rust at the set rate. For example, 4 per minute gives 25 minutes. A
 		// rate of 0.01 or less counts as off and gives 0 instead of a huge figure.
-		float mins100 = ((!(cfg.RustUnitsPerMinute.Value > 0.01f)) ? 0f : (100f / cfg.RustUnitsPerMinute.Value));
+		float mins100 = cfg.RustUnitsPerMinute.Value > 0.01f ? 100f / cfg.RustUnitsPerMinute.Value : 0f;
 		AddSectionHeader(right, "Corrosion Balance");
 		// The remaining speed at 100 rust is 1 minus the penalty. For example, a penalty of 0.35
 		// shows as 65%.
@@ -641,10 +639,10 @@ internal static class RustyMenu
 			{
 				// The loop runs over a copy of the keys, because values are assigned while it
 				// runs.
-				foreach (ConfigDefinition item in Plugin.Instance.Config.Keys.ToList())
+				foreach (ConfigDefinition key in Plugin.Instance.Config.Keys.ToList())
 				{
-					ConfigEntryBase val = Plugin.Instance.Config[item];
-					val.BoxedValue = val.DefaultValue;
+					ConfigEntryBase entry = Plugin.Instance.Config[key];
+					entry.BoxedValue = entry.DefaultValue;
 				}
 				Plugin.Instance.Config.Save();
 				if (SemiFunc.IsMasterClientOrSingleplayer())
@@ -742,11 +740,11 @@ internal static class RustyMenu
 			AddWrappedLabel(page, "Actors: " + PhotonNetwork.CurrentRoom.PlayerCount + "  ·  Local #" + PhotonNetwork.LocalPlayer.ActorNumber +
 				"  ·  Host #" + PhotonNetwork.MasterClient?.ActorNumber + "\nLeg -" + net.LegPenalty.ToString("P0") + " · Arm -" + net.ArmPenalty.ToString("P0") +
 				" · Prices " + (net.StationPriceReady ? "ready" : "pending") + (ShopRepairStationBay.IsSpawned ? ("\nStation pad " + ShopRepairStationBay.PadPosition.ToString("F1")) : ""), 12f, 2f, 4f);
-			if ((bool)GameDirector.instance)
+			if (GameDirector.instance)
 			{
 				foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
 				{
-					if ((bool)player && (bool)player.photonView)
+					if (player && player.photonView)
 						AddWrappedLabel(page, RustyTestPanel.FormatAvatarState(player, player.playerName + " #" + player.photonView.OwnerActorNr), 12f, 1f, 1f);
 				}
 			}
@@ -758,12 +756,12 @@ internal static class RustyMenu
 
 		// Controls
 		bool canControl = (RustyTestLab.IsActive || SemiFunc.IsMasterClientOrSingleplayer()) &&
-			(bool)LevelGenerator.Instance && LevelGenerator.Instance.Generated && !SemiFunc.MenuLevel() && !SemiFunc.RunIsLobbyMenu() && !InGameAutoTester.IsRunningOrPending;
+			LevelGenerator.Instance && LevelGenerator.Instance.Generated && !SemiFunc.MenuLevel() && !SemiFunc.RunIsLobbyMenu() && !InGameAutoTester.IsRunningOrPending;
 		// canControl, set above, requires a practice run or host rights, a generated level that is
 		// neither a menu nor a lobby, and no suite running. Controls are built only when it holds
 		// and a local avatar exists.
 		PlayerAvatar localAvatar = SemiFunc.PlayerAvatarLocal();
-		if (canControl && (bool)localAvatar)
+		if (canControl && localAvatar)
 		{
 			if (RustyTestLab.IsActive)
 			{
@@ -817,11 +815,11 @@ internal static class RustyMenu
 			// The companion is chosen only when it exists and TargetP2 is set. Otherwise the local
 			// avatar is used. The choice is fixed when the page is built, so actions act on the
 			// avatar captured here.
-			PlayerAvatar selected = ((companionAvatar != null && (bool)companionAvatar && RustyTestPanel.TargetP2) ? companionAvatar : localAvatar);
+			PlayerAvatar selected = companionAvatar != null && companionAvatar && RustyTestPanel.TargetP2 ? companionAvatar : localAvatar;
 			AddSectionHeader(page, "Body Controls (" + (TestCompanion.Is(selected) ? "Local P2" : "P1") + ")");
 			AddWrappedLabel(page, RustyTestPanel.FormatAvatarState(localAvatar, "P1"), 12f, 1f, 1f);
 			PlayerAvatar companion = TestCompanion.Avatar;
-			if (companion != null && (bool)companion)
+			if (companion != null && companion)
 				AddWrappedLabel(page, RustyTestPanel.FormatAvatarState(companion, "P2 (" + TestCompanion.Health + " HP)"), 12f, 1f, 2f);
 			// The stored index is clamped so the slider's starting label is always a valid entry.
 			int index = Mathf.Clamp(RustyTestPanel.SelectedPartIndex, 0, PartLabels.Length - 1);
@@ -869,7 +867,7 @@ internal static class RustyMenu
 					RefreshTestLab();
 				});
 			});
-			if ((bool)TestCompanion.Avatar)
+			if (TestCompanion.Avatar)
 			{
 				AddScrollButton(page, "Practice Co-op Pull", delegate
 				{
@@ -878,10 +876,10 @@ internal static class RustyMenu
 						Part part = (Part)Mathf.Clamp(RustyTestPanel.SelectedPartIndex, 0, 4);
 						// The puller is the other avatar: P1 pulls when P2 is the target, and P2
 						// pulls otherwise.
-						PlayerAvatar companion2 = (TestCompanion.Is(selected) ? localAvatar : TestCompanion.Avatar);
+						PlayerAvatar puller = TestCompanion.Is(selected) ? localAvatar : TestCompanion.Avatar;
 						// The pull needs the two avatars within 3 units. Because &&
 						// short-circuits, no rip is attempted when they are farther apart.
-						RustyTestPanel.Notice = ((Vector3.Distance(companion2.transform.position, selected.transform.position) <= 3f && net.TryCoopRipPartOnHost(companion2, selected, part, Plugin.Instance.GetPartWorldPosition(selected, part), Plugin.Instance.GetPartWorldRotation(selected, part)))
+						RustyTestPanel.Notice = ((Vector3.Distance(puller.transform.position, selected.transform.position) <= 3f && net.TryCoopRipPartOnHost(puller, selected, part, Plugin.Instance.GetPartWorldPosition(selected, part), Plugin.Instance.GetPartWorldRotation(selected, part)))
 							? "Pull applied."
 							: "Pull rejected (check distance, part & cooldown).");
 						RefreshTestLab();
@@ -900,7 +898,7 @@ internal static class RustyMenu
 					// The value 50 is shown as $50K. It is set both in run stats and, if a shop
 					// manager exists, as the shop's total.
 					SemiFunc.StatSetRunCurrency(50);
-					if ((bool)ShopManager.instance)
+					if (ShopManager.instance)
 						ShopManager.instance.totalCurrency = 50;
 					RustyTestPanel.Notice = "Set team currency to $50K.";
 					RefreshTestLab();
@@ -943,55 +941,55 @@ internal static class RustyMenu
 		// A stored group index outside the list is clamped, so the filter always names a real
 		// group.
 		int index = Mathf.Clamp(RustyTestPanel.SelectedGroupIndex, 0, RustyTestPanel.Groups.Length - 1);
-		string text = RustyTestPanel.Groups[index];
+		string group = RustyTestPanel.Groups[index];
 		right.AddElementToScrollView((Transform sv) => MenuAPI.CreateREPOSlider("Group", "Filter manual & co-op verification checklist by category.", delegate(int idx)
 		{
-			int idx2 = Mathf.Clamp(idx, 0, RustyTestPanel.Groups.Length - 1);
+			int clamped = Mathf.Clamp(idx, 0, RustyTestPanel.Groups.Length - 1);
 			// Only an actual change triggers a rebuild, so moving the slider onto the same value
 			// does not rebuild the pages.
-			if (idx2 != RustyTestPanel.SelectedGroupIndex)
+			if (clamped != RustyTestPanel.SelectedGroupIndex)
 			{
-				RustyTestPanel.SelectedGroupIndex = idx2;
+				RustyTestPanel.SelectedGroupIndex = clamped;
 				RefreshTestLab();
 			}
-		}, sv, RustyTestPanel.Groups, text, default(Vector2), "", "", REPOSlider.BarBehavior.UpdateWithValue).rectTransform);
+		}, sv, RustyTestPanel.Groups, group, default(Vector2), "", "", REPOSlider.BarBehavior.UpdateWithValue).rectTransform);
 
 		for (int i = 0; i < RustyTestPanel.Scenarios.Length; i++)
 		{
 			RustyTestPanel.Scenario scenario = RustyTestPanel.Scenarios[i];
-			if (scenario.Group != text)
+			if (scenario.Group != group)
 				continue;
 			// The index is copied into a local, because a for-loop variable is shared by every
 			// closure made in the loop.
-			int index2 = i;
+			int scenarioIndex = i;
 			// Scenarios that need a room but lack two actors get no mark buttons. They show "Needs
 			// 2 Clients" unless a result is already stored.
-			bool flag = scenario.NeedsRoom && !RustyTestPanel.HasTwoActors;
-			string arg;
+			bool lacksActors = scenario.NeedsRoom && !RustyTestPanel.HasTwoActors;
+			string result;
 			// Any stored result containing PASS shows green and everything else red. For example,
 			// "Manual FAIL" shows red.
-			string arg2 = (RustyTestPanel.Results.TryGetValue(index2, out arg) ? (arg.Contains("PASS", StringComparison.Ordinal) ? ("<color=#7CF09A>" + arg + "</color>") : ("<color=#FF4433>" + arg + "</color>")) : (flag ? "<color=#FFCC44>Needs 2 Clients</color>" : "<color=#8B96A2>Pending</color>"));
-			AddWrappedLabel(right, "<b>" + scenario.Name + "</b>  ·  " + arg2, 13.5f, 8f, 1f);
+			string status = (RustyTestPanel.Results.TryGetValue(scenarioIndex, out result) ? (result.Contains("PASS", StringComparison.Ordinal) ? ("<color=#7CF09A>" + result + "</color>") : ("<color=#FF4433>" + result + "</color>")) : (lacksActors ? "<color=#FFCC44>Needs 2 Clients</color>" : "<color=#8B96A2>Pending</color>"));
+			AddWrappedLabel(right, "<b>" + scenario.Name + "</b>  ·  " + status, 13.5f, 8f, 1f);
 			AddWrappedLabel(right, "<color=#BCC5CE>" + scenario.Steps + "</color>", 11.5f, 0f, 3f);
-			if (!flag)
+			if (!lacksActors)
 			{
 				AddScrollButton(right, "  [PASS] Mark Passed", delegate
 				{
-					RustyTestPanel.Results[index2] = "Manual PASS";
+					RustyTestPanel.Results[scenarioIndex] = "Manual PASS";
 					RefreshTestLab();
 				});
 				AddScrollButton(right, "  [FAIL] Mark Failed", delegate
 				{
-					RustyTestPanel.Results[index2] = "Manual FAIL";
+					RustyTestPanel.Results[scenarioIndex] = "Manual FAIL";
 					RefreshTestLab();
 				});
 			}
 			// Clear is shown only when a result exists for the scenario.
-			if (RustyTestPanel.Results.ContainsKey(index2))
+			if (RustyTestPanel.Results.ContainsKey(scenarioIndex))
 			{
 				AddScrollButton(right, "  Clear Status", delegate
 				{
-					RustyTestPanel.Results.Remove(index2);
+					RustyTestPanel.Results.Remove(scenarioIndex);
 					RefreshTestLab();
 				});
 			}
@@ -999,11 +997,10 @@ internal static class RustyMenu
 		if (RustyTestPanel.ComponentResults.Count > 0)
 		{
 			AddSectionHeader(right, "Component Checks");
-			foreach (string item in RustyTestPanel.ComponentResults)
+			foreach (string check in RustyTestPanel.ComponentResults)
 			{
 				// Component lines starting with PASS show green and all others red.
-				string text2 = (item.StartsWith("PASS", StringComparison.Ordinal) ? ("<color=#7CF09A>" + item + "</color>") : ("<color=#FF4433>" + item + "</color>"));
-				AddWrappedLabel(right, text2, 12f, 1f, 1f);
+				AddWrappedLabel(right, check.StartsWith("PASS", StringComparison.Ordinal) ? "<color=#7CF09A>" + check + "</color>" : "<color=#FF4433>" + check + "</color>", 12f, 1f, 1f);
 			}
 		}
 		return right;
@@ -1015,18 +1012,18 @@ internal static class RustyMenu
 	/// </summary>
 	private static REPOPopupPage CreateLeftPage(string header, float spacing)
 	{
-		REPOPopupPage rEPOPopupPage = MenuAPI.CreateREPOPopupPage(header, REPOPopupPage.PresetSide.Left, false, true, spacing);
-		_ownedPages.Add(rEPOPopupPage);
-		rEPOPopupPage.onEscapePressed = () => { CloseAll(rEPOPopupPage); return false; };
-		return rEPOPopupPage;
+		REPOPopupPage page = MenuAPI.CreateREPOPopupPage(header, REPOPopupPage.PresetSide.Left, false, true, spacing);
+		_ownedPages.Add(page);
+		page.onEscapePressed = () => { CloseAll(page); return false; };
+		return page;
 	}
 
 	private static REPOPopupPage CreateRightPage(string header, float spacing)
 	{
-		REPOPopupPage rEPOPopupPage = MenuAPI.CreateREPOPopupPage(header, REPOPopupPage.PresetSide.Right, false, false, spacing);
-		_ownedPages.Add(rEPOPopupPage);
-		rEPOPopupPage.onEscapePressed = () => { CloseAll(rEPOPopupPage); return false; };
-		return rEPOPopupPage;
+		REPOPopupPage page = MenuAPI.CreateREPOPopupPage(header, REPOPopupPage.PresetSide.Right, false, false, spacing);
+		_ownedPages.Add(page);
+		page.onEscapePressed = () => { CloseAll(page); return false; };
+		return page;
 	}
 
 	/// <summary>
@@ -1050,10 +1047,10 @@ internal static class RustyMenu
 	{
 		page.AddElementToScrollView(delegate(Transform sv)
 		{
-			REPOLabel rEPOLabel = MenuAPI.CreateREPOLabel("<color=#FFB43B>" + title.ToUpperInvariant() + "</color>", sv);
-			rEPOLabel.labelTMP.fontSize = 15f;
-			rEPOLabel.labelTMP.fontStyle = FontStyles.Bold;
-			return rEPOLabel.rectTransform;
+			REPOLabel label = MenuAPI.CreateREPOLabel("<color=#FFB43B>" + title.ToUpperInvariant() + "</color>", sv);
+			label.labelTMP.fontSize = 15f;
+			label.labelTMP.fontStyle = FontStyles.Bold;
+			return label.rectTransform;
 		}, 10f, 2f);
 	}
 
@@ -1066,15 +1063,15 @@ internal static class RustyMenu
 	{
 		page.AddElementToScrollView(delegate(Transform sv)
 		{
-			REPOLabel rEPOLabel = MenuAPI.CreateREPOLabel(text, sv);
-			TextMeshProUGUI labelTMP = rEPOLabel.labelTMP;
-			((TMP_Text)labelTMP).fontSize = fontSize;
-			((TMP_Text)labelTMP).textWrappingMode = TextWrappingModes.Normal;
-			((TMP_Text)labelTMP).overflowMode = TextOverflowModes.Overflow;
-			((TMP_Text)labelTMP).richText = true;
-			Vector2 preferredValues = ((TMP_Text)labelTMP).GetPreferredValues(text, 268f, 0f);
-			rEPOLabel.rectTransform.sizeDelta = new Vector2(268f, Mathf.Max(18f, preferredValues.y + 4f));
-			return rEPOLabel.rectTransform;
+			REPOLabel label = MenuAPI.CreateREPOLabel(text, sv);
+			TextMeshProUGUI labelTMP = label.labelTMP;
+			labelTMP.fontSize = fontSize;
+			labelTMP.textWrappingMode = TextWrappingModes.Normal;
+			labelTMP.overflowMode = TextOverflowModes.Overflow;
+			labelTMP.richText = true;
+			Vector2 preferredValues = labelTMP.GetPreferredValues(text, 268f, 0f);
+			label.rectTransform.sizeDelta = new Vector2(268f, Mathf.Max(18f, preferredValues.y + 4f));
+			return label.rectTransform;
 		}, topPadding, bottomPadding);
 	}
 
