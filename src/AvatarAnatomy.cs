@@ -125,8 +125,7 @@ internal sealed class AvatarAnatomy
         // Re-bind from scratch — renderers may have been recreated.
         _headRenderers.Clear();
 
-        MeshRenderer[] all = meshRoot.GetComponentsInChildren<MeshRenderer>(includeInactive: true);
-        foreach (MeshRenderer mr in all)
+        foreach (MeshRenderer mr in meshRoot.GetComponentsInChildren<MeshRenderer>(includeInactive: true))
         {
             if (mr == null) continue;
             switch (mr.name)
@@ -399,7 +398,7 @@ internal sealed class AvatarAnatomy
         Color bodyColor = GetAvatarBodyColor();
         // Torso rust is TotalRust divided by five; for example, 250 gives 50, which becomes 0.5
         // after the division by 100 below.
-        float globalRust = state.TotalRust / 5f;
+        float globalRust = state.TotalRust / PartInfo.Count;
         foreach (var pair in _slotMaterials)
         {
             MeshRenderer mr = pair.Key;
@@ -417,7 +416,7 @@ internal sealed class AvatarAnatomy
             if (binding.SourceMaterial != null)
                 binding.WrapperMaterial.CopyPropertiesFromMaterial(binding.SourceMaterial);
 
-            float rust = Mathf.Clamp01((binding.IsTorso ? globalRust : state.Rust(binding.Part)) / 100f);
+            float rust = Mathf.Clamp01((binding.IsTorso ? globalRust : state.Rust(binding.Part)) / RustState.MaxRustPerPart);
             // Below 0.5% rust the copy stays an exact clone of the source, so the part looks
             // unrusted.
             if (rust <= 0.005f) continue;
@@ -511,14 +510,14 @@ internal sealed class AvatarAnatomy
                     _wasLeftArmDisabled = false;
                 }
 
-                float u = state.Rust(Part.LeftArm) / 100f;
-                if (u > 0.25f && fc.spotlight != null && fc.LightActive)
+                float armRust = state.Rust(Part.LeftArm) / RustState.MaxRustPerPart;
+                if (armRust > 0.25f && fc.spotlight != null && fc.LightActive)
                 {
                     // Example: at rust 0.5 the factor is 1 − 0.25 × 0.45 = 0.8875; at 1 it is
                     // 0.6625, so the 0.45 floor only matters above 100 rust. The intensity is
                     // multiplied in place, so repeated calls without it being reset compound the
                     // dimming.
-                    float dim = 1f - (u - 0.25f) * 0.45f;
+                    float dim = 1f - (armRust - 0.25f) * 0.45f;
                     fc.spotlight.intensity *= Mathf.Clamp(dim, 0.45f, 1f);
                 }
             }

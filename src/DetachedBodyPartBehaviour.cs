@@ -72,7 +72,7 @@ namespace RustyBots
             // PartType when the index is outside 0 to 4, owner to an empty string and rust to 0.
             // The eighth entry is optional, so a seven-entry payload never makes a revival head.
             int price = data[3] is int p ? p : 3000;
-            Part part = data[4] is int index && index >= 0 && index < 5 ? (Part)index : PartType;
+            Part part = data[4] is int index && index >= 0 && index < PartInfo.Count ? (Part)index : PartType;
             string owner = data[5] as string ?? "";
             float rust = data[6] is float r ? r : 0f;
             bool revivalHead = data.Length >= 8 && data[7] is bool b && b;
@@ -196,7 +196,7 @@ namespace RustyBots
             Transform rig = donor.playerAvatarVisuals.meshParent.transform;
             Color bodyColor = ResolveOwnerColor(donor);
             // Rust of 0 to 100 maps to 0 to 1, so 45 gives 0.45 and anything above 100 gives 1.
-            float rustRatio = Mathf.Clamp01(RustAtSever / 100f);
+            float rustRatio = Mathf.Clamp01(RustAtSever / RustState.MaxRustPerPart);
 
             if (PartType == Part.Head) return BuildCompleteHeadMesh(donor, rig, visualRoot, bodyColor, rustRatio);
 

@@ -6,7 +6,6 @@
  * so Awake binds every client's copy. Until a live player with that steam ID is found, the
  * collider stays off and nothing else runs.
  */
-using System;
 using System.Linq;
 using Photon.Pun;
 using UnityEngine;
@@ -123,7 +122,7 @@ public sealed class LimbGrabHandle : MonoBehaviour
             int partRaw = data[1] is int raw ? raw : 0;
             // Part values outside 0–4 are ignored, leaving OwnerSteamId empty and the handle
             // unbound.
-            if (!string.IsNullOrEmpty(steamId) && partRaw >= 0 && partRaw < 5)
+            if (!string.IsNullOrEmpty(steamId) && partRaw >= 0 && partRaw < PartInfo.Count)
                 Configure(steamId, (Part)partRaw);
         }
     }

@@ -72,8 +72,8 @@ internal static class ModVisuals
 
         // Example: "steel_light" loads texture "steel"; a name with no underscore uses the whole
         // name.
-        string tex = name.Split('_')[0];
-        Texture2D map = LoadTexture(tex) ?? FallbackGrain();
+        string textureName = name.Split('_')[0];
+        Texture2D map = LoadTexture(textureName) ?? FallbackGrain();
         var mat = new Material(StandardShader)
         {
             name = "RustyBots_" + name,
