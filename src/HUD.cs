@@ -8,7 +8,6 @@
  * re-styles and pops only when the text or tone changes, while its Update scoots the strip before
  * the base animation runs.
  */
-using System;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -55,10 +54,10 @@ internal sealed class RustyCorrosionHud : SemiUI
     /// Accent palette picked by severity in Update. Severed outranks heavy, heavy outranks mild,
     /// and coat is the calm default.
     /// </summary>
-    private static readonly UnityEngine.Color AccentCoat = new(0.32f, 0.94f, 1f, 0.95f);
-    private static readonly UnityEngine.Color AccentMild = new(1f, 0.78f, 0.24f, 0.95f);
-    private static readonly UnityEngine.Color AccentHeavy = new(1f, 0.42f, 0.14f, 0.95f);
-    private static readonly UnityEngine.Color AccentSevered = new(1f, 0.22f, 0.18f, 1f);
+    private static readonly Color AccentCoat = new(0.32f, 0.94f, 1f, 0.95f);
+    private static readonly Color AccentMild = new(1f, 0.78f, 0.24f, 0.95f);
+    private static readonly Color AccentHeavy = new(1f, 0.42f, 0.14f, 0.95f);
+    private static readonly Color AccentSevered = new(1f, 0.22f, 0.18f, 1f);
 
     internal static RustyCorrosionHud Create(RectTransform canvasRect, TextMeshProUGUI refTmp)
     {
@@ -78,9 +77,9 @@ internal sealed class RustyCorrosionHud : SemiUI
         float topPx = -106f;
         float leftPx = 14f;
         // If the energy bar is missing, the fixed inset (14, -106) is kept.
-        if ((bool)(UnityEngine.Object)EnergyUI.instance)
+        if (EnergyUI.instance)
         {
-            RectTransform? er = ((Component)EnergyUI.instance).transform as RectTransform;
+            RectTransform? er = EnergyUI.instance.transform as RectTransform;
             if (er != null)
             {
                 // The energy bar's world position is turned into canvas-local space, its offset
@@ -121,7 +120,7 @@ internal sealed class RustyCorrosionHud : SemiUI
         Sprite? scanSprite = RustyHud.TryGetScanlineSprite();
         // The scanline sprite is optional. It is parented to the backdrop, so it draws over the
         // dark slab but under the accent bar and texts, which are added to the root afterwards.
-        if ((bool)(UnityEngine.Object)scanSprite)
+        if (scanSprite)
         {
             GameObject scanLayer = new GameObject("Scanlines",
                 typeof(RectTransform), typeof(Image));
@@ -220,10 +219,10 @@ internal sealed class RustyCorrosionHud : SemiUI
         
         // The panel hides when the plugin is gone, the status HUD is turned off in the config, the
         // add-on's own menu is open, or any game menu page is showing.
-        if ((UnityEngine.Object)Plugin.Instance == (UnityEngine.Object)null ||
+        if (Plugin.Instance == null ||
             !Plugin.Instance.ConfigData.ShowStatusHud.Value ||
             RustyMenu.IsOpen ||
-            (bool)(UnityEngine.Object)MenuManager.instance && (UnityEngine.Object)MenuManager.instance.currentMenuPage != (UnityEngine.Object)null)
+            MenuManager.instance && MenuManager.instance.currentMenuPage != null)
         {
             Hide();
             return;
@@ -232,7 +231,7 @@ internal sealed class RustyCorrosionHud : SemiUI
         // The local steamID is the key for the rust state lookup, so an avatar without one is
         // treated like no avatar.
         PlayerAvatar? local = SemiFunc.PlayerAvatarLocal();
-        if (!(bool)(UnityEngine.Object)local || string.IsNullOrEmpty(local.steamID) ||
+        if (!local || string.IsNullOrEmpty(local.steamID) ||
             SemiFunc.MenuLevel() || SemiFunc.RunIsLobbyMenu())
         {
             Hide();
@@ -248,7 +247,7 @@ internal sealed class RustyCorrosionHud : SemiUI
         {
             // Only when nothing else qualifies does this check per-limb cleaner. The indices 0 to
             // 4 are cast to Part, which assumes the enum's first five values are the limbs.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PartInfo.Count; i++)
             {
                 if (st.PartCleaner((Part)i) > 0.1f)
                 {
@@ -300,7 +299,7 @@ internal sealed class RustyCorrosionHud : SemiUI
 
         // Any lost limb turns the panel red no matter the rust. Otherwise a worst limb of 70 gives
         // heavy, 30 gives mild, and 10 gives coat.
-        UnityEngine.Color accent = st.DetachedCount > 0 ? AccentSevered
+        Color accent = st.DetachedCount > 0 ? AccentSevered
             : maxRust >= 65f ? AccentHeavy
             : maxRust >= 20f ? AccentMild
             : AccentCoat;
@@ -505,24 +504,24 @@ internal sealed class RustyPromptHud : SemiUI
     private void ApplyTone(RustyHud.PromptTone tone)
     {
         // Any tone not listed falls back to a pale cream.
-        UnityEngine.Color c = tone switch
+        Color c = tone switch
         {
-            RustyHud.PromptTone.Station => new UnityEngine.Color(1f, 0.84f, 0.34f, 1f),
-            RustyHud.PromptTone.Sandpaper => new UnityEngine.Color(1f, 0.62f, 0.24f, 1f),
-            RustyHud.PromptTone.Positive => new UnityEngine.Color(0.42f, 0.98f, 0.84f, 1f),
-            RustyHud.PromptTone.Danger => new UnityEngine.Color(1f, 0.34f, 0.28f, 1f),
-            _ => new UnityEngine.Color(0.95f, 0.92f, 0.8f, 1f),
+            RustyHud.PromptTone.Station => new Color(1f, 0.84f, 0.34f, 1f),
+            RustyHud.PromptTone.Sandpaper => new Color(1f, 0.62f, 0.24f, 1f),
+            RustyHud.PromptTone.Positive => new Color(0.42f, 0.98f, 0.84f, 1f),
+            RustyHud.PromptTone.Danger => new Color(1f, 0.34f, 0.28f, 1f),
+            _ => new Color(0.95f, 0.92f, 0.8f, 1f),
         };
         // The text and the top rule share the tone colour.
         _textTmp.color = c;
         _topRule.color = c;
         // The glow is tinted only when the font material exists and its shader has a glow colour
         // property, at reduced alpha so it stays softer than the text.
-        if ((bool)(UnityEngine.Object)_textTmp.fontMaterial &&
-            _textTmp.fontMaterial.HasProperty(TMPro.ShaderUtilities.ID_GlowColor))
+        if (_textTmp.fontMaterial &&
+            _textTmp.fontMaterial.HasProperty(ShaderUtilities.ID_GlowColor))
         {
             _textTmp.fontMaterial.SetColor(
-                TMPro.ShaderUtilities.ID_GlowColor, new UnityEngine.Color(c.r, c.g, c.b, 0.55f));
+                ShaderUtilities.ID_GlowColor, new Color(c.r, c.g, c.b, 0.55f));
         }
     }
 
@@ -531,7 +530,7 @@ internal sealed class RustyPromptHud : SemiUI
         // Radio toasts scoot instead of stacking: down in the shop, up when
         // the inventory has occupied spots.
         if (SemiFunc.RunIsShop()) SemiUIScoot(new Vector2(0f, -6f), 0.2f);
-        else if ((bool)(UnityEngine.Object)Inventory.instance && Inventory.instance.InventorySpotsOccupied() > 0)
+        else if (Inventory.instance && Inventory.instance.InventorySpotsOccupied() > 0)
             SemiUIScoot(new Vector2(0f, 16f), 0.2f);
         else SemiUIScoot(Vector2.zero, 0.2f);
 

@@ -9,7 +9,6 @@
  */
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -1,9 +1,6 @@
 /*
  * Declares the body parts and the kinds of rust-related items.
  */
-using HarmonyLib;
-using UnityEngine;
-
 namespace RustyBots;
 
 public enum Part { LeftArm, RightArm, LeftLeg, RightLeg, Head }

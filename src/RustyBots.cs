@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using RustyBots;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -377,13 +376,13 @@ namespace RustyBots
 
         // Restore-time validation is all-or-nothing. Duplicates are rejected rather
         // than silently preferring either copy.
-        public System.Collections.Generic.Dictionary<string, RustState> RestoreStates()
+        public Dictionary<string, RustState> RestoreStates()
         {
             if (Version != RustSnapshot.CurrentVersion || Players == null)
                 throw new ArgumentException("Invalid RustyBots run snapshot.");
             // Ordinal comparison, so ids that differ only in letter case count as different
             // players.
-            var result = new System.Collections.Generic.Dictionary<string, RustState>(StringComparer.Ordinal);
+            var result = new Dictionary<string, RustState>(StringComparer.Ordinal);
             foreach (var record in Players)
             {
                 // The first null, blank, snapshotless or repeated record throws, and the partly
@@ -509,17 +508,16 @@ namespace RustyBots
             if (state == null) throw new ArgumentNullException(nameof(state));
             // Clamp01 also turns a NaN cap into 0, which gives no penalty.
             float cap = Clamp01(maxPenalty);
-            int missing = 0;
+            int attached = 0;
             float rust = 0f;
-            // The counter named missing counts attached legs, and rust is summed over those legs
-            // only.
-            if (!state.Detached(Part.LeftLeg)) { missing++; rust += state.Rust(Part.LeftLeg); }
-            if (!state.Detached(Part.RightLeg)) { missing++; rust += state.Rust(Part.RightLeg); }
+            // The counter counts attached legs, and rust is summed over those legs only.
+            if (!state.Detached(Part.LeftLeg)) { attached++; rust += state.Rust(Part.LeftLeg); }
+            if (!state.Detached(Part.RightLeg)) { attached++; rust += state.Rust(Part.RightLeg); }
             // With no legs attached there is no rust to average, so the result is 1.
-            if (missing == 0) return 1f;
+            if (attached == 0) return 1f;
             // Example: legs at 40 and 60 with cap 0.5 average 0.5, giving 1 - 0.25 = 0.75. A
             // single attached leg at 80 gives 0.6.
-            float average = rust / missing / RustState.MaxRustPerPart;
+            float average = rust / attached / RustState.MaxRustPerPart;
             return 1f - cap * Clamp01(average);
         }
 
@@ -608,7 +606,7 @@ namespace RustyBots
 
             // Used when there is no local point, or when both limbs in the struck band are
             // detached. Any attached limb may then be chosen at random.
-            var candidates = new System.Collections.Generic.List<Part>(PartInfo.Count);
+            var candidates = new List<Part>(PartInfo.Count);
             foreach (Part part in new[] { Part.LeftArm, Part.RightArm, Part.LeftLeg, Part.RightLeg })
                 if (!state.Detached(part)) candidates.Add(part);
             // The head is a candidate only once every limb is gone, and only if the caller allows
