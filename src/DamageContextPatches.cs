@@ -54,12 +54,12 @@ namespace RustyBots
             // Only hurts aimed at the local player are recorded.
             if (!_player || !_player.isLocal) return;
 
-            Collider localCollider = __instance.GetComponent<Collider>();
+            Collider collider = __instance.GetComponent<Collider>();
             // Without a collider, the point falls back to the HurtCollider's transform, but
             // HasWorldHit stays false.
-            DamageContextTracker.HasWorldHit = localCollider != null;
-            DamageContextTracker.WorldHitPoint = localCollider
-                ? localCollider.bounds.center
+            DamageContextTracker.HasWorldHit = collider != null;
+            DamageContextTracker.WorldHitPoint = collider
+                ? collider.bounds.center
                 : __instance.transform.position;
 
             // A held item/cart/player-swing HurtCollider with a non-null playerCausingHurt that isn't us is PvP.

@@ -15,8 +15,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
-using HarmonyLib;
-using Newtonsoft.Json;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -663,13 +661,13 @@ namespace RustyBots
 
             // The view id and part index must parse, with the part in 0..4; the target id in
             // req[2] is passed on unchecked.
-            if (kind == "sandpaper" && req.Length >= 4 && int.TryParse(req[1], out int iid) && int.TryParse(req[3], out int pi) && pi >= 0 && pi < 5)
+            if (kind == "sandpaper" && req.Length >= 4 && int.TryParse(req[1], out int itemViewId) && int.TryParse(req[3], out int partIndex) && partIndex >= 0 && partIndex < PartInfo.Count)
             {
-                PhotonView? pv = PhotonView.Find(iid);
+                PhotonView? pv = PhotonView.Find(itemViewId);
                 if (pv != null && pv.TryGetComponent<RustyConsumableItem>(out RustyConsumableItem item))
                 {
                     PlayerAvatar? user = GameDirector.instance?.PlayerList.FirstOrDefault(p => p && p.photonView && p.photonView.OwnerActorNr == senderActor);
-                    if (user) { item.ExecuteSandpaperOnHost(user, req[2], (Part)pi); }
+                    if (user) { item.ExecuteSandpaperOnHost(user, req[2], (Part)partIndex); }
                 }
             }
             else if (kind == "dmg" && req.Length >= 9)
@@ -766,14 +764,14 @@ namespace RustyBots
 
         private string SerializeStatesToJson(bool includeRules = false)
         {
-            var out2 = new RunRustSaveData
+            var data = new RunRustSaveData
             {
-                Version = 1,
+                Version = RustSnapshot.CurrentVersion,
                 Players = _states.Select(kv => new PlayerRustRecord { SteamId = kv.Key, Snapshot = kv.Value.Snapshot() }).ToArray()
             };
             // Rules come from the same config reads that ReadRules compares against each tick.
-            if (includeRules) { (float leg,float arm,int baseCost,int step)=ReadRules();out2.Rules=new RunRules{LegPenalty=leg,ArmPenalty=arm,StationBase=baseCost,StationStep=step};out2.ShopStationPose=ShopRepairStationBay.HostPose; }
-            return RunPersistence.Encode(out2);
+            if (includeRules) { (float leg,float arm,int baseCost,int step)=ReadRules();data.Rules=new RunRules{LegPenalty=leg,ArmPenalty=arm,StationBase=baseCost,StationStep=step};data.ShopStationPose=ShopRepairStationBay.HostPose; }
+            return RunPersistence.Encode(data);
         }
 
         private void ReplaceStates(Dictionary<string, RustState> restored)

@@ -184,13 +184,13 @@ internal static class PlayerAvatarRevivePatch
         }
 
         // Place the returning head where the severed head currently is, or at the player's feet otherwise.
-        var cached = Object.FindObjectsByType<DetachedBodyPartBehaviour>(
+        var revivalHead = Object.FindObjectsByType<DetachedBodyPartBehaviour>(
             FindObjectsSortMode.None).FirstOrDefault(head => head.IsRevivalHead && head.OwnerSteamId == __instance.steamID);
         // If this owner's revival head exists, the vanilla head's centre point moves to that
         // head's centre point.
-        if (cached && cached.TryGetComponent<PhysGrabObject>(out var cachedPhysGrab))
+        if (revivalHead && revivalHead.TryGetComponent<PhysGrabObject>(out var revivalHeadGrab))
         {
-            __instance.playerDeathHead.physGrabObject.centerPoint = cachedPhysGrab.centerPoint;
+            __instance.playerDeathHead.physGrabObject.centerPoint = revivalHeadGrab.centerPoint;
             return;
         }
 
@@ -298,7 +298,7 @@ internal static class PlayerControllerLegRustPatch
         var penaltyMul = RustMechanics.LegSpeedMultiplier(state, Plugin.Instance.Network.LegPenalty);
 
         // Each missing leg cripples the drive further.
-        var consumedScale = state.AttachedLegCount switch
+        var legScale = state.AttachedLegCount switch
         {
             2 => 1f,
             1 => 0.12f,
@@ -307,7 +307,7 @@ internal static class PlayerControllerLegRustPatch
 
         // For example, a speed of 5 with a penalty of 0.8 and one leg gives 5 × 0.8 × 0.12 = 0.48.
         // Any leg count other than 1 or 2 uses 0.04.
-        return speed * penaltyMul * consumedScale;
+        return speed * penaltyMul * legScale;
     }
 }
 
@@ -331,10 +331,10 @@ internal static class PhysGrabberArmRustPatch
             return;
         }
 
-        var playerUpgradeStrengthLocal = StatsManager.instance.playerUpgradeStrength.GetValueOrDefault(steamId, 0);
+        var strengthUpgrades = StatsManager.instance.playerUpgradeStrength.GetValueOrDefault(steamId, 0);
         // Each strength upgrade adds 0.2, so three upgrades give 1.6. A player with no entry gets
         // 1.
-        var maxStrength = 1f + playerUpgradeStrengthLocal * 0.2f;
+        var maxStrength = 1f + strengthUpgrades * 0.2f;
 
         var state = Plugin.Instance.Network.GetOrCreateState(steamId);
         var armMul = RustMechanics.ArmGrabMultiplier(state, Plugin.Instance.Network.ArmPenalty);
