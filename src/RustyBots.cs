@@ -425,7 +425,7 @@ namespace RustyBots
 }
 #endregion
 
-#region ---------------- RustyEconomyHooks.cs ----------------
+#region ---------------- PartPrices.cs ----------------
 namespace RustyBots
 {
     // A fresh part costs BasePrice, and each prior upgrade purchase adds one
