@@ -9,7 +9,6 @@
  */
 using System;
 using System.Linq;
-using BepInEx.Logging;
 using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
@@ -49,7 +48,7 @@ namespace RustyBots
         /// Indexed by (int)Part, matching the 0 to 4 range that DetachedBodyPartBehaviour.Awake
         /// accepts; a slot stays null when its registration failed.
         /// </summary>
-        private static readonly PrefabRef[] Prefabs = new PrefabRef[5];
+        private static readonly PrefabRef[] Prefabs = new PrefabRef[PartInfo.Count];
 
         internal static void RegisterAll()
         {
@@ -135,8 +134,8 @@ namespace RustyBots
             }
 
             // Volume + value.
-            ValuableObject value = go.GetComponent<ValuableObject>();
-            value.volumeType = part == Part.Head ? ValuableVolume.Type.Medium : ValuableVolume.Type.Small;
+            ValuableObject valuable = go.GetComponent<ValuableObject>();
+            valuable.volumeType = part == Part.Head ? ValuableVolume.Type.Medium : ValuableVolume.Type.Small;
 
             Value valueAsset = ScriptableObject.CreateInstance<Value>();
             valueAsset.name = $"RustyBots_{part}_DefaultValue";
@@ -147,20 +146,20 @@ namespace RustyBots
             // Only the template references these runtime assets, and HideAndDontSave keeps them
             // out of saves and out of unused-asset unloading.
             valueAsset.hideFlags = HideFlags.HideAndDontSave;
-            value.valuePreset = valueAsset;
+            valuable.valuePreset = valueAsset;
 
             Durability durability = ScriptableObject.CreateInstance<Durability>();
             durability.name = $"RustyBots_{part}_Durability";
             durability.fragility = 8f;
             durability.durability = 250f;
             durability.hideFlags = HideFlags.HideAndDontSave;
-            value.durabilityPreset = durability;
+            valuable.durabilityPreset = durability;
 
             PhysAttribute phys = ScriptableObject.CreateInstance<PhysAttribute>();
             phys.name = $"RustyBots_{part}_Phys";
             phys.mass = part == Part.Head ? 2.8f : 1.9f;
             phys.hideFlags = HideFlags.HideAndDontSave;
-            value.physAttributePreset = phys;
+            valuable.physAttributePreset = phys;
 
             PhysGrabObjectImpactDetector impactDetector = go.GetComponent<PhysGrabObjectImpactDetector>();
             if (impactDetector) impactDetector.destroyDisable = true;

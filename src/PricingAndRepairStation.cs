@@ -317,9 +317,9 @@ internal static class RustyShopItemPricePatch
         var cfg = Plugin.Instance.ConfigData;
         var price = __instance.item.name switch
         {
-            "Item RustyBots Stainless" => cfg.StainlessShopPriceK.Value,
-            "Item RustyBots Sandpaper" => cfg.SandpaperShopPriceK.Value,
-            "Item RustyBots Repair Station" => ShopRepairStationBay.CurrentCostK(cfg),
+            ShopItems.StainlessAssetName => cfg.StainlessShopPriceK.Value,
+            ShopItems.SandpaperAssetName => cfg.SandpaperShopPriceK.Value,
+            ShopItems.RepairPodAssetName => ShopRepairStationBay.CurrentCostK(cfg),
             _ => (int?)null
         };
         if (price == null)

@@ -63,9 +63,9 @@ public sealed class RustyConsumableItem : MonoBehaviour
         // kind.
         Kind = _itemAttributes?.item?.name switch
         {
-            "Item RustyBots Sandpaper" => RustyItemKind.RustSandpaper,
-            "Item RustyBots Repair Station" => RustyItemKind.RepairPod,
-            "Item RustyBots Stainless" => RustyItemKind.StainlessCleaner,
+            ShopItems.SandpaperAssetName => RustyItemKind.RustSandpaper,
+            ShopItems.RepairPodAssetName => RustyItemKind.RepairPod,
+            ShopItems.StainlessAssetName => RustyItemKind.StainlessCleaner,
             _ => Kind
         };
         _physGrabObject = GetComponent<PhysGrabObject>();
@@ -310,8 +310,8 @@ public sealed class RustyConsumableItem : MonoBehaviour
                 }
                 var toTarget = worldPos - rayOrigin;
                 // Clamping makes any limb at or beyond 90° off the aim take the full 1.8 penalty.
-                var angle = Mathf.Clamp01(Vector3.Dot(rayDir, toTarget.normalized));
-                var score = d + (1f - angle) * 1.8f;
+                var cosine = Mathf.Clamp01(Vector3.Dot(rayDir, toTarget.normalized));
+                var score = d + (1f - cosine) * 1.8f;
                 if (score < bestScore)
                 {
                     bestScore = score;

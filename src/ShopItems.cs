@@ -7,13 +7,10 @@
  * RustyConsumableItem of the given kind and registers the result with REPOLib. SpawnItemOnHost
  * spawns a registered item, and only the master client or a singleplayer game may do so.
  */
-using System;
 using System.Linq;
 using UnityEngine;
-using REPOLib;
 using REPOLib.Extensions;
 using REPOLib.Modules;
-using UnityEngine.Events;
 
 namespace RustyBots;
 
