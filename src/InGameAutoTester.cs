@@ -17,8 +17,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
-using HarmonyLib;
-using RustyBots;
 
 namespace RustyBots
 {
@@ -197,7 +195,7 @@ namespace RustyBots
                 // Unity's overloaded bool test skips objects already destroyed. The stage-3 items
                 // were destroyed and removed from the list during the scenario, so this only
                 // matters when the suite stopped before that point.
-                foreach (GameObject obj in spawnedCleanup) { if (obj) RustNetworkManager.DestroySpawnedObject(obj); }
+                foreach (GameObject spawned in spawnedCleanup) { if (spawned) RustNetworkManager.DestroySpawnedObject(spawned); }
                 // Leaves the test lab on every path, including after a crash.
                 RustyTestLab.Exit();
                 Plugin.LogInfo($"[AutoTest] {LastResult} · {checks.Count(c=>c.Passed)}/{checks.Count} checks");
@@ -381,8 +379,8 @@ namespace RustyBots
             // Cross(up, dir) is the horizontal right of dir. Example: bestPos at the origin and
             // dir along +Z put the camera at (0.22, 1.02, 1.75) looking at (0, 0.62, 0), a little
             // to the right and above the robot's front.
-            Vector3 camPos = bestPos + bestOpenDir * 1.75f + bestOpenDir.normalized * 0.0f + Vector3.up * 0.0f + bestOpenDir.normalized * 0.0f + Vector3.Cross(Vector3.up, bestOpenDir).normalized * 0.22f + Vector3.up*1.02f;
-            Vector3 lookPos = bestPos + UnityEngine.Vector3.up * 0.62f;
+            Vector3 camPos = bestPos + bestOpenDir * 1.75f + Vector3.Cross(Vector3.up, bestOpenDir).normalized * 0.22f + Vector3.up*1.02f;
+            Vector3 lookPos = bestPos + Vector3.up * 0.62f;
             Plugin.Instance.ShowLocalNotice("Test 1/9: Clean Semibot Baseline (0% Rust, All 5 Parts Intact)");
             // CaptureShot is yielded as an IEnumerator, so the driver runs it inline before the
             // next step.
@@ -405,39 +403,39 @@ namespace RustyBots
             Vector3 shelfPos = bestPos + bestOpenDir * 1.15f + Vector3.up * 0.35f;
             Quaternion faceBot = Quaternion.LookRotation(-bestOpenDir, Vector3.up);
             GameObject cleaner = ShopItems.SpawnItemOnHost(ShopItems.StainlessItem, shelfPos - Vector3.Cross(Vector3.up,bestOpenDir).normalized * 0.44f, faceBot);
-            GameObject stone = ShopItems.SpawnItemOnHost(ShopItems.SandpaperItem, shelfPos, faceBot);
+            GameObject sandpaper = ShopItems.SpawnItemOnHost(ShopItems.SandpaperItem, shelfPos, faceBot);
             GameObject pod = ShopItems.SpawnItemOnHost(ShopItems.RepairPodItem, shelfPos + Vector3.Cross(Vector3.up,bestOpenDir).normalized * 0.48f, faceBot);
             // Only items that actually spawned are tracked, so the cleanup loops never see null
             // entries from here.
-            if(cleaner) spawnedCleanup.Add(cleaner); if(stone) spawnedCleanup.Add(stone); if(pod) spawnedCleanup.Add(pod);
+            if(cleaner) spawnedCleanup.Add(cleaner); if(sandpaper) spawnedCleanup.Add(sandpaper); if(pod) spawnedCleanup.Add(pod);
             yield return new WaitForSeconds(0.85f);
 
             // -1 marks a missing item, and the check needs every cost to be positive and every
             // item kind to match its slot.
             int cleanerCost = cleaner ? cleaner.GetComponent<ItemAttributes>().value : -1;
-            int stoneCost = stone ? stone.GetComponent<ItemAttributes>().value : -1;
+            int sandpaperCost = sandpaper ? sandpaper.GetComponent<ItemAttributes>().value : -1;
             int podCost = pod ? pod.GetComponent<ItemAttributes>().value : -1;
-            bool kindsMatch = cleaner != null && stone != null && pod != null && cleanerCost > 0 && stoneCost > 0 && podCost > 0
+            bool kindsMatch = cleaner != null && sandpaper != null && pod != null && cleanerCost > 0 && sandpaperCost > 0 && podCost > 0
                 && cleaner.GetComponent<RustyConsumableItem>()?.Kind == RustyItemKind.StainlessCleaner
-                && stone.GetComponent<RustyConsumableItem>()?.Kind == RustyItemKind.RustSandpaper
+                && sandpaper.GetComponent<RustyConsumableItem>()?.Kind == RustyItemKind.RustSandpaper
                 && pod.GetComponent<RustyConsumableItem>()?.Kind == RustyItemKind.RepairPod;
-            Record("Spawn Custom 3D Shop Items & Prices", kindsMatch, $"Stainless=${cleanerCost}K, Sandpaper=${stoneCost}K, RepairPod=${podCost}K");
+            Record("Spawn Custom 3D Shop Items & Prices", kindsMatch, $"Stainless=${cleanerCost}K, Sandpaper=${sandpaperCost}K, RepairPod=${podCost}K");
             // The shot is framed on the sandpaper and falls back to the spot where it should have
             // spawned if it is missing.
-            Vector3 stoneC = stone ? stone.transform.position : bestPos + bestOpenDir * 1.15f;
-            Vector3 shopCam = stoneC + bestOpenDir * 1.05f + Vector3.up * 0.62f;
-            Vector3 shopLook = stoneC + Vector3.up * 0.14f;
+            Vector3 sandpaperPos = sandpaper ? sandpaper.transform.position : bestPos + bestOpenDir * 1.15f;
+            Vector3 shopCam = sandpaperPos + bestOpenDir * 1.05f + Vector3.up * 0.62f;
+            Vector3 shopLook = sandpaperPos + Vector3.up * 0.14f;
             Plugin.Instance.ShowLocalNotice("Test 3/9: Custom 3D Items — Stainless Cleaner, Rust Sandpaper, Semibot Repair Pod");
             yield return CaptureShot(Path.Combine(outDir, "03_custom_3d_items.png"), local, shopCam, shopLook, showSelfRig: false, rigYawDegrees: 0f);
 
             // The items are destroyed and the list is cleared so they stay out of later shots and
             // are not destroyed a second time in the driver's cleanup.
-            foreach(GameObject obj in spawnedCleanup) if(obj) RustNetworkManager.DestroySpawnedObject(obj);
+            foreach(GameObject spawned in spawnedCleanup) if(spawned) RustNetworkManager.DestroySpawnedObject(spawned);
             spawnedCleanup.Clear();
             yield return new WaitForSeconds(0.20f);
             
             // Health is read before the sandpaper damage so the loss can be measured below.
-            int headHpBefore = local.playerHealth.health;
+            int hpBefore = local.playerHealth.health;
             state.ApplySandpaper(Part.RightArm, 100.0f);
             // Random.Range on ints excludes its upper bound, so adding 1 makes the configured
             // maximum reachable; the draw covers the whole inclusive range from minimum to
@@ -457,10 +455,10 @@ namespace RustyBots
             
             // The loss equals the drawn damage unless something else changed health during the
             // wait; the check accepts only 2 or 3.
-            int headHpLoss = headHpBefore - local.playerHealth.health;
-            Record("Stainless Cleaner & Sandpaper Reserves", state.TotalRust < 0.5f && headHpLoss >= 2 && headHpLoss <= 3 && Mathf.Approximately(blockedRust, 0.0f) && state.WholeBodyCleaner > 5.0f && state.PartCleaner(Part.RightArm) > 5.0f, $"TotalRust={state.TotalRust:0.0}, SandpaperHPLoss={headHpLoss}, BlockedIncomingRust={blockedRust:0.0}, Coat={state.WholeBodyCleaner:0.0}, RightArmCoat={state.PartCleaner(Part.RightArm):0.0}");
+            int hpLoss = hpBefore - local.playerHealth.health;
+            Record("Stainless Cleaner & Sandpaper Reserves", state.TotalRust < 0.5f && hpLoss >= 2 && hpLoss <= 3 && Mathf.Approximately(blockedRust, 0.0f) && state.WholeBodyCleaner > 5.0f && state.PartCleaner(Part.RightArm) > 5.0f, $"TotalRust={state.TotalRust:0.0}, SandpaperHPLoss={hpLoss}, BlockedIncomingRust={blockedRust:0.0}, Coat={state.WholeBodyCleaner:0.0}, RightArmCoat={state.PartCleaner(Part.RightArm):0.0}");
             
-            Plugin.Instance.ShowLocalNotice($"Test 4/9: Cleaned & Coated (Sandpaper -{headHpLoss} HP, Anti-Rust Reserves Active)");
+            Plugin.Instance.ShowLocalNotice($"Test 4/9: Cleaned & Coated (Sandpaper -{hpLoss} HP, Anti-Rust Reserves Active)");
             yield return CaptureShot(Path.Combine(outDir, "04_cleaned_and_coated.png"), local, camPos, lookPos, showSelfRig: true, rigYawDegrees: 166f);
 
             // ── Stage 5: Sever Arms ──
@@ -537,8 +535,8 @@ namespace RustyBots
             if (!local) throw new InvalidOperationException("Test player disappeared after fatal head sever.");
             // Passes only when the game's own death head exists and was not triggered.
             bool duplicateDeathHeadSuppressed = local.playerDeathHead != null && !local.playerDeathHead.triggered;
-            bool menuOnly = local.deadSet;
-            Record("Fatal Head Sever & Duplicate PlayerDeathHead Suppression", fatalSevered && menuOnly && state.Detached(Part.Head) && duplicateDeathHeadSuppressed, $"DeadSet={menuOnly}, HeadDetached={state.Detached(Part.Head)}, VanillaDeathHeadTriggered={local.playerDeathHead?.triggered}");
+            bool deadSet = local.deadSet;
+            Record("Fatal Head Sever & Duplicate PlayerDeathHead Suppression", fatalSevered && deadSet && state.Detached(Part.Head) && duplicateDeathHeadSuppressed, $"DeadSet={deadSet}, HeadDetached={state.Detached(Part.Head)}, VanillaDeathHeadTriggered={local.playerDeathHead?.triggered}");
 
             // The revival head is found by scanning the scene for one flagged for revival and
             // owned by the local steamID.
@@ -550,12 +548,12 @@ namespace RustyBots
             Record("ReviveRPC Restores Head & Preserves Missing Limbs", fatalRevived && !local.deadSet && !state.Detached(Part.Head) && state.DetachedCount == 4, $"HeadDetachedAfterRevive={state.Detached(Part.Head)}, MissingLimbsKept={state.DetachedCount}");
 
             // ── Stage 9: Shop Repair Station ──
-            int oldGenId3 = LevelGenerator.Instance ? LevelGenerator.Instance.GetInstanceID() : 0;
+            int shopPreviousGenId = LevelGenerator.Instance ? LevelGenerator.Instance.GetInstanceID() : 0;
             Plugin.LogInfo("[AutoTest] Transitioning to Shop level to test auto-spawned Semibot Repair Station...");
             // Without a run manager no change is requested, and the wait below then times out and
             // ends the suite.
             if (RunManager.instance) RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Shop);
-            yield return WaitForPlayableLevel(oldGenId3, expectShop: true, timeoutSeconds: 60f);
+            yield return WaitForPlayableLevel(shopPreviousGenId, expectShop: true, timeoutSeconds: 60f);
             yield return new WaitForSeconds(1.20f);
 
             // The avatar and state are fetched again because the level change replaces the avatar;

@@ -13,7 +13,6 @@ using System.Text;
 using DebugCommandHandler;
 using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace RustyBots
 {
@@ -35,8 +34,8 @@ namespace RustyBots
         {
             // Both names share Execute and Suggest, and the availability predicate always returns
             // true, so permission checks happen per subcommand inside Execute.
-            Commands.RegisterCommand(new DebugCommandHandler.ChatCommand("rusty", Description, Execute, Suggest, () => true, false));
-            Commands.RegisterCommand(new DebugCommandHandler.ChatCommand("rb", Description, Execute, Suggest, () => true, false));
+            Commands.RegisterCommand(new ChatCommand("rusty", Description, Execute, Suggest, () => true, false));
+            Commands.RegisterCommand(new ChatCommand("rb", Description, Execute, Suggest, () => true, false));
         }
 
         private static void Reply(bool isConsole, string msg)
@@ -93,11 +92,11 @@ namespace RustyBots
                     // An unrecognised part name falls through to corroding all attached parts
                     // instead of failing; the single-part reply reports the amount Corrode
                     // returns, not the requested one.
-                    if (args.Length > 2 && PartInfo.TryParse(args[2], out var pTest))
+                    if (args.Length > 2 && PartInfo.TryParse(args[2], out var rustPart))
                     {
-                        float added = stRust.Corrode(pTest, rustAmt);
+                        float added = stRust.Corrode(rustPart, rustAmt);
                         Plugin.Instance.Network.BroadcastFullState();
-                        Reply(isConsole, $"Corroded {PartInfo.DisplayName(pTest)} (+{added:0.0} rust, now {stRust.Rust(pTest):0.0}).");
+                        Reply(isConsole, $"Corroded {PartInfo.DisplayName(rustPart)} (+{added:0.0} rust, now {stRust.Rust(rustPart):0.0}).");
                     }
                     else
                     {
@@ -255,10 +254,10 @@ namespace RustyBots
                     // '/rb cash 900' adds 500 to give 620, and that total is also written to
                     // ShopManager when one exists.
                     int cashAmt = args.Length > 1 && int.TryParse(args[1], out var n) ? Mathf.Clamp(n, 1, 500) : 50;
-                    int newTeam = SemiFunc.StatGetRunCurrency() + cashAmt;
-                    SemiFunc.StatSetRunCurrency(newTeam);
-                    if (ShopManager.instance) ShopManager.instance.totalCurrency = newTeam;
-                    Reply(isConsole, $"Added +${cashAmt}K test funds (team currency now ${newTeam}K).");
+                    int newTeamCurrency = SemiFunc.StatGetRunCurrency() + cashAmt;
+                    SemiFunc.StatSetRunCurrency(newTeamCurrency);
+                    if (ShopManager.instance) ShopManager.instance.totalCurrency = newTeamCurrency;
+                    Reply(isConsole, $"Added +${cashAmt}K test funds (team currency now ${newTeamCurrency}K).");
                     break;
 
                 case "shop":

@@ -6,10 +6,7 @@
  * session is still active.
  */
 using System;
-using System.Collections.Generic;
 using Photon.Pun;
-using UnityEngine;
-using Random = UnityEngine.Random;
 
 namespace RustyBots;
 

@@ -8,8 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
-using REPOLib.Modules;
 using UnityEngine;
 
 namespace RustyBots;
@@ -225,10 +223,10 @@ internal static class TestCompanion
   private static void TickActions(RustState state)
   {
     // O cycles through the five parts, and Head wraps back to LeftArm.
-    if (Input.GetKeyDown(KeyCode.O)) SelectedPart = (Part)(((int)SelectedPart + 1) % 5);
-    var shape = Input.GetKeyDown(KeyCode.P);
+    if (Input.GetKeyDown(KeyCode.O)) SelectedPart = (Part)(((int)SelectedPart + 1) % PartInfo.Count);
+    var sand = Input.GetKeyDown(KeyCode.P);
     var rip = Input.GetKeyDown(KeyCode.Y);
-    if ((!shape && !rip) || Time.unscaledTime < _nextAction || !state.CanUseGrabber ||
+    if ((!sand && !rip) || Time.unscaledTime < _nextAction || !state.CanUseGrabber ||
       !RunManager.instance || !SemiFunc.RunIsLevel()) return;
     // The 0.6-second unscaled cooldown starts before the target and range checks, so a failed
     // attempt still waits.
@@ -239,7 +237,7 @@ internal static class TestCompanion
     var position = plugin.GetPartWorldPosition(target, SelectedPart);
     if (Vector3.Distance(_avatar.transform.position, position) > 2.6f) { plugin.ShowLocalNotice("Local P2 is out of range."); return; }
     // P sands and Y rips. If both are pressed, sanding wins.
-    if (shape) plugin.Network.ApplySandpaperOnHost(_avatar, target, SelectedPart, position);
+    if (sand) plugin.Network.ApplySandpaperOnHost(_avatar, target, SelectedPart, position);
     else plugin.Network.TryCoopRipPartOnHost(_avatar, target, SelectedPart, position, plugin.GetPartWorldRotation(target, SelectedPart));
   }
 
